@@ -1,0 +1,8 @@
+namespace Backup
+{
+    public enum ObjectType
+    {
+        Blob,
+        Tree
+    }
+}
