@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Google.Apis.Drive.v3;
 using System.IO.Compression;
-using BACKUP.Core.Interfaces;
-using BACKUP.Core.Providers;
 using System.Net.NetworkInformation;
 using System.Net.Http;
 

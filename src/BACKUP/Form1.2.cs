@@ -2,9 +2,6 @@ namespace BACKUP;
 
 public partial class Form1 : Form
 {
-    readonly string _logFilePath;
-    string _currentUser;
-    string? _uiLang;
     /// <summary>
     /// Raised when a scheduled run finishes. The refresh runs on a pool thread and its task is
     /// discarded, so any exception must be caught here to be logged at all.

@@ -213,6 +213,47 @@ namespace BACKUP
             catch (Exception ex) { WebToast(ex.Message, "error"); }
         }
 
+        /// <summary>
+        /// Background purge: an hour after start-up and then every hour, quarantined versions whose
+        /// window has passed are deleted from Drive, while retention is enabled.
+        /// </summary>
+        private void StartRetentionPurgeTimer()
+        {
+            _retentionPurgeCts?.Cancel();
+            _retentionPurgeCts = new CancellationTokenSource();
+            CancellationToken token = _retentionPurgeCts.Token;
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    try { await Task.Delay(TimeSpan.FromHours(1), token); }
+                    catch (TaskCanceledException) { return; }
+                    try
+                    {
+                        RetentionService svc = _backupManager?.GetRetentionService();
+                        if (svc != null && _backupManager.Config.Retention?.IsEnabled == true)
+                        {
+                            int n = await svc.PurgeQuarantineAsync(true);
+                            if (n > 0) AppendLog($"[Retention] purged {n} expired versions", "INFO");
+                        }
+                    }
+                    catch (Exception ex) { AppendLog("[Retention] purge failed: " + ex.Message, "ERROR"); }
+                }
+            });
+        }
+
+        // A missing property, or one of another JSON kind (a string where a number is expected,
+        // null, ...), gives the default. Like TryGetProperty, they throw when the payload itself
+        // is not an object.
+        private static string GetStr(JsonElement p, string name, string def = "")
+            => p.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.String ? v.GetString() : def;
+
+        private static int GetInt(JsonElement p, string name, int def)
+            => p.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int i) ? i : def;
+
+        private static bool GetBool(JsonElement p, string name, bool def)
+            => p.TryGetProperty(name, out JsonElement v) && (v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False) ? v.GetBoolean() : def;
+
         private static int? GetNullableInt(JsonElement p, string name)
         {
             if (!p.TryGetProperty(name, out JsonElement v)) return null;
@@ -576,7 +617,7 @@ namespace BACKUP
             }
             else
             {
-                await InitializeGoogleDriveAsync(showSuccessMessage: false);
+                await InitializeGoogleDriveAsync(interactive: false);
                 PushStorageStateToWeb();
             }
         }

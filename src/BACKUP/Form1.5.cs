@@ -12,18 +12,11 @@ using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
 using System.Diagnostics;
-
-// --- Modular Classes Integration ---
-using BACKUP.Core;
-using BACKUP.Services;
-using BACKUP.Forms;
-using static BACKUP.Core.DropboxService;
 using System.IO.Compression;
 using System.Drawing.Design;
 using System.ComponentModel.Design;
 using System.Net.Mime;
 using System.IO.Pipes;
-using System.Runtime.Intrinsics.Arm;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;

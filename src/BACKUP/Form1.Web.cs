@@ -268,6 +268,21 @@ namespace BACKUP
             catch (Exception ex) { WebToast(ex.Message, "error"); }
         }
 
+        // The sources are edited on the page itself: show its paths view.
+        private void OpenPathSettingsForm()
+        {
+            PushPathsToWeb();
+            InvokeJs("DrivSync.setView('paths')");
+        }
+
+        // The chosen folder goes back to the page's path editor.
+        private void BrowseFolderForPath()
+        {
+            using var d = new FolderBrowserDialog { Description = _uiLang == "ar" ? "اختر مجلداً للنسخ" : "Pick a folder to back up" };
+            if (d.ShowDialog(this) == DialogResult.OK)
+                InvokeJs($"DrivSync.setBrowsedFolder({J(d.SelectedPath)})");
+        }
+
         // ══════════════════════════════════════════════════════════
         // TRACKING
         // ══════════════════════════════════════════════════════════
@@ -315,9 +330,9 @@ namespace BACKUP
                     // History is matched to a source by name or by a file path that starts with
                     // the source path. The same test is used for the last run, the history count
                     // and runCount.
-                    var lastH = history.Where(h => h.PathName == s.Name || h.FilePath?.StartsWith(s.Path) == true)
+                    var lastH = history.Where(h => h.PathName == s.Name || h.SourcePath?.StartsWith(s.Path) == true)
                                       .OrderByDescending(h => h.Date).FirstOrDefault();
-                    int histCount = history.Count(h => h.PathName == s.Name || h.FilePath?.StartsWith(s.Path) == true);
+                    int histCount = history.Count(h => h.PathName == s.Name || h.SourcePath?.StartsWith(s.Path) == true);
                     long totalBytes = 0L;
                     int totalFiles = 0;
                     try
@@ -362,7 +377,7 @@ namespace BACKUP
                             success = lastH.Success,
                             sizeHuman = lastH.SizeHuman ?? ""
                         } : null,
-                        runCount = CountBackupRuns(history.Where(h => h.PathName == s.Name || h.FilePath?.StartsWith(s.Path) == true).ToList()),
+                        runCount = CountBackupRuns(history.Where(h => h.PathName == s.Name || h.SourcePath?.StartsWith(s.Path) == true).ToList()),
                         sizeBytes = totalBytes,
                         sizeHuman = BackupManager.FormatFileSize(totalBytes),
                         fileCount = totalFiles
@@ -564,7 +579,7 @@ namespace BACKUP
                 WebToast((_uiLang == "ar" ? "🚀 بدأ نسخ: " : "🚀 Backing up: ") + target.Name, "info");
                 _isBackupRunning = true;
                 WebSetBackupRunning(true);
-                await _backupManager.StartBackup(m => WebSetStatus(m), p => WebSetProgress(p));
+                await _backupManager.StartBackup(m => WebSetStatus(m), p => WebSetProgress(p), (_cts = new CancellationTokenSource()).Token);
                 WebToast(_uiLang == "ar" ? "✅ اكتمل" : "✅ Done", "success");
             }
             catch (Exception ex)
@@ -655,9 +670,9 @@ namespace BACKUP
             {
                 foreach (var p in Process.GetProcessesByName("node"))
                 {
-                    // Kill(true) also ends each process's child tree. A process that has already
-                    // exited or cannot be killed is skipped and not counted.
-                    try { p.Kill(true); killed++; } catch { }
+                    // A process that has already exited or cannot be killed is skipped and not
+                    // counted.
+                    try { p.Kill(); killed++; } catch { }
                     finally { try { p.Dispose(); } catch { } }
                 }
             }

@@ -28,10 +28,6 @@ namespace BACKUP
         /// </summary>
         private const bool CLOUD_LICENSING_ENABLED = true;
 
-        // Cursor of the last synced local history Id, stored beside the license
-        // so backup logs are sent to the cloud dashboard only once.
-        private static readonly string SyncCursorFile =
-            Path.Combine(Path.GetDirectoryName(LicenseManager.GetLicenseFilePath())!, "sync_cursor.txt");
         // Tracks whether the cursor has ever been loaded from disk.
         private bool _syncCursorLoaded = false;
 

@@ -191,7 +191,7 @@ namespace BACKUP
                 var dict = new System.Collections.Generic.Dictionary<string, string>();
                 foreach (var part in parts)
                 {
-                    var kv = part.Split('=', 2);
+                    var kv = part.Split(new[] { '=' }, 2);
                     if (kv.Length == 2)
                         dict.Add(kv[0], Uri.UnescapeDataString(kv[1]));
                 }

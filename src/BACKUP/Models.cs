@@ -106,6 +106,11 @@ namespace BACKUP
         public int? MinFreeDriveSpacePercent { get; set; } = null;
         public int MinSafeCopiesBeforeDelete { get; set; } = 3;
         public int QuarantineDays { get; set; } = 7;
+        public bool UseQuarantine { get; set; } = true;
+        public bool DryRun { get; set; } = false;
+
+        [JsonIgnore]
+        public int QuarantineGraceHours => QuarantineDays * 24;
     }
 
     public class LocalFileInfo
@@ -133,5 +138,10 @@ namespace BACKUP
         public string SourcePath { get; set; } = string.Empty;
         public string DownloadUrl { get; set; } = string.Empty;
         public int WebNotify { get; set; } = 0;
+
+        /// <summary>The source's name; history rows do not store it, so it stays null.</summary>
+        public string PathName { get; set; }
+        public bool Success => Status.Contains("نجاح") || Status.Contains("✅");
+        public string SizeHuman => BackupManager.FormatFileSize(FileSize);
     }
 }

@@ -143,7 +143,7 @@ namespace BACKUP
                 var uri = new Uri(e.Uri);
                 var query = uri.Query.TrimStart('?');
                 var pairs = query.Split('&')
-                    .Select(p => p.Split('=', 2))
+                    .Select(p => p.Split(new[] { '=' }, 2))
                     .Where(parts => parts.Length == 2)
                     .ToDictionary(parts => parts[0], parts => Uri.UnescapeDataString(parts[1]));
 

@@ -51,9 +51,7 @@ namespace BACKUP
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
-            // Must run before Application.Run: SetDefaultFont is only accepted before the first
-            // window is created.
+            // Must run before Application.Run, so the windows are built with AppFont.
             LoadAppFont();
             Application.Run(new Form1());
         }
@@ -92,11 +90,10 @@ namespace BACKUP
                     // FontStyle.
                     CairoFamily = pfc.Families[0];
                     AppFont = new Font(CairoFamily, 10f, FontStyle.Regular);
-                    Application.SetDefaultFont(AppFont);
                 }
                 else
                 {
-                    Application.SetDefaultFont(new Font("Segoe UI", 9.5f));
+                    AppFont = new Font("Segoe UI", 9.5f);
                 }
             }
             catch

@@ -120,7 +120,7 @@ namespace BACKUP
                     var byLogical = versions.GroupBy(v => v.LogicalPath).ToDictionary(g => g.Key, g => g.Count() - plan.Items.Count(p => p.LogicalPath == g.Key));
                     foreach (var v in extras) {
                         if (totalActive <= maxBytes) break;
-                        var rem = byLogical.GetValueOrDefault(v.LogicalPath, 1) - 1;
+                        var rem = (byLogical.TryGetValue(v.LogicalPath, out int left) ? left : 1) - 1;
                         // A copy is kept when removing it would leave fewer than
                         // MinSafeCopiesBeforeDelete or fewer than ProtectedRecentVersions copies
                         // for its path. This pass also skips critical roots and does not stop

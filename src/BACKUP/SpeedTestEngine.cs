@@ -159,13 +159,13 @@ namespace BACKUP
 
                     // Reading Result here waits for the upload task if the progress signal won the
                     // race.
-                    if (!uploadTask.Result && progressTcs.Task.IsFaulted)
+                    if (uploadTask.Result.Status != Google.Apis.Upload.UploadStatus.Completed && progressTcs.Task.IsFaulted)
                     {
                         throw progressTcs.Task.Exception ?? new Exception("Upload failed");
                     }
 
                     var uploadResponse = await uploadTask;
-                    driveFileId = uploadResponse.ResponseBody.Id;
+                    driveFileId = request.ResponseBody.Id;
                 }
 
                 uploadSw.Stop();

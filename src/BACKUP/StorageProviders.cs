@@ -17,8 +17,13 @@ namespace BACKUP
     // توحيد نتيجة الرفع/التحديث بغض النظر عن المزوّد
     public class UploadedFileInfo
     {
-        public string Id { get; set; } = string.Empty;
-        public string Link { get; set; } = string.Empty;
+        public string FileId { get; set; } = string.Empty;
+        public string DownloadUrl { get; set; } = string.Empty;
+        public string FileName { get; set; } = string.Empty;
+        public long FileSize { get; set; }
+        public string FolderId { get; set; } = string.Empty;
+        public string MimeType { get; set; } = string.Empty;
+        public string Md5Checksum { get; set; } = string.Empty;
     }
 
     // كل مزوّد تخزين (Drive, B2, Dropbox...) يجب أن ينفذ هذا الواجهة
