@@ -24,7 +24,7 @@ namespace DrivSync.Tests
         static readonly Lazy<App> Shared = new Lazy<App>(() => new App());
         public static App Instance => Shared.Value;
 
-        public static readonly string Home = Environment.GetEnvironmentVariable("HOME") ?? "/tmp/drivsync-tests/home";
+        public static readonly string Home = Environment.GetEnvironmentVariable("HOME");
         public static readonly string Stubs = Environment.GetEnvironmentVariable("DRIVSYNC_STUBS") ?? "/tmp/drivsync-stubs";
         public static readonly string ConfigDir = Path.Combine(Home, ".config", "DriveBackupSystem");
         public static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
