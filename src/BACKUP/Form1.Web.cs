@@ -553,9 +553,9 @@ namespace BACKUP
         // ══════════════════════════════════════════════════════════
         private async Task RunSingleSourceAsync(int sourceIndex)
         {
-            if (_backupManager == null || _driveService == null)
+            if (_backupManager == null || !_backupManager.IsConnected)
             {
-                WebToast(_uiLang == "ar" ? "❌ Drive غير متصل" : "❌ Drive not connected", "error");
+                WebToast(_uiLang == "ar" ? "❌ التخزين غير متصل" : "❌ Storage not connected", "error");
                 return;
             }
             var list = _backupManager.Config.Sources;
