@@ -62,9 +62,9 @@ namespace BACKUP
                     WebToast(_uiLang == "ar" ? "أدخل مفتاح التفعيل" : "Enter activation key", "warning");
                     return;
                 }
-                // Key and duration are sent as one "key|duration" string. Duration is "365" when
+                // Key and duration are sent as one "key_duration" string. Duration is "365" when
                 // the page does not send one.
-                bool ok = LicenseManager.RegisterLicense(key + "|" + duration);
+                bool ok = LicenseManager.RegisterLicense(key + "_" + duration);
                 if (ok)
                 {
                     WebToast(_uiLang == "ar" ? "تم التفعيل بنجاح ✅" : "Activated successfully ✅", "success");
