@@ -41,7 +41,9 @@ namespace DrivSync.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
             File.WriteAllText(Path.Combine(BinDir, "server.json"), "{ \"apiBaseUrl\": \"http://127.0.0.1:8089\" }");
-            foreach (var f in new[] { "license.key", "backup_log.txt" }) File.Delete(Path.Combine(BinDir, f));
+            // The program keeps these beside the executable it runs in: under the test host, the
+            // host's own folder.
+            foreach (var f in new[] { "license.key", "backup_log.txt" }) File.Delete(Path.Combine(Application.StartupPath, f));
 
             Console.SetIn(new QueueReader(_input));
             Console.SetOut(new LineWriter(this));
