@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using ManyConsole;
 using System.ComponentModel;
@@ -9,6 +10,14 @@ namespace Backup
 {
 	class Program
 	{
+		static int Main(string[] args)
+		{
+			// Each "@file" argument is replaced by the arguments in that file, and the first
+			// argument then names the command to run.
+			args = args.SelectMany(ExpandArgument).ToArray();
+			return ConsoleCommandDispatcher.DispatchCommand(GetCommands(), args, Console.Out);
+		}
+
 		static IEnumerable<ConsoleCommand> GetCommands()
 		{
 			return ConsoleCommandDispatcher.FindCommandsInSameAssemblyAs(typeof(Program));

@@ -297,8 +297,8 @@ namespace Backup.Commands
 							InputStream = buffer,
 							Key = name,
 							AutoCloseStream = false,
-							Timeout = -1, // no timeout - on slow/large connections the put could take longer than the default 2 minute timeout
-							ReadWriteTimeout = 1200000, // 20 minute read/write timeout (also should be slow to PUT lots of data)
+							Timeout = Timeout.InfiniteTimeSpan, // no timeout - on slow/large connections the put could take longer than the default 2 minute timeout
+							ReadWriteTimeout = TimeSpan.FromMilliseconds(1200000), // 20 minute read/write timeout (also should be slow to PUT lots of data)
 						};
 
 						client.PutObject(putRequest);
@@ -342,8 +342,8 @@ namespace Backup.Commands
 									PartNumber = (int)(i / (5 * 1024 * 1024)) + 1,
 									PartSize = uploadStream.Length,
 									UploadId = initiateResponse.UploadId,
-									Timeout = -1, // no timeout - on slow/large connections the put could take longer than the default 2 minute timeout
-									ReadWriteTimeout = 1200000, // 20 minute read/write timeout (also should be slow to PUT lots of data)
+									Timeout = Timeout.InfiniteTimeSpan, // no timeout - on slow/large connections the put could take longer than the default 2 minute timeout
+									ReadWriteTimeout = TimeSpan.FromMilliseconds(1200000), // 20 minute read/write timeout (also should be slow to PUT lots of data)
 								};
 								var uploadResponse = client.UploadPart(uploadRequest);
 

@@ -14,8 +14,6 @@ namespace Backup.Commands
     using Amazon.S3;
     using Amazon.S3.Model;
 
-    using Backup.Commands;
-
     using ManyConsole;
 
     internal class Restore : ConsoleCommand
