@@ -11,13 +11,11 @@ state=${DRIVSYNC_STUBS:-/tmp/drivsync-stubs}
 mkdir -p "$state"
 hosts="accounts.google.com oauth2.googleapis.com www.googleapis.com www.dropbox.com api.dropboxapi.com content.dropboxapi.com"
 
-if [ ! -f "$state/ca.crt" ]; then
+if [ ! -f "$state/server.crt" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=DrivSync stand-in CA" \
     -keyout "$state/ca.key" -out "$state/ca.crt" 2>/dev/null
-fi
-# Mono's TLS matches an IP host (the B2 Endpoint 127.0.0.1:9443) only against DNS names, so the
-# address is named both ways; a certificate made without it is made again with the same CA.
-if ! grep -qs "DNS:127.0.0.1" "$state/ext.cnf"; then
+  # Mono's TLS matches an IP host (the B2 Endpoint 127.0.0.1:9443) only against DNS names, so the
+  # address is named both ways.
   san="IP:127.0.0.1,DNS:127.0.0.1,DNS:localhost"
   for h in $hosts; do san="$san,DNS:$h"; done
   openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$state/server.key" -out "$state/server.csr" 2>/dev/null
