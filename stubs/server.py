@@ -48,6 +48,7 @@ class Request(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def handle_any(self):
+        self.__dict__.pop("_body", None)  # one handler serves every request of a kept-alive connection
         host = (self.headers.get("Host") or "").split(":")[0]
         path = urlsplit(self.path).path
         for host_re, method, path_re, fn in ROUTES:
