@@ -63,6 +63,9 @@ namespace DrivSync.Tests
             app.Call("saveStorageProvider", new { activeStorage = 0 }, "setStorageState", a => a[0].GetProperty("activeStorage").GetInt32() == 0 && a[0].GetProperty("isConnected").GetBoolean());
         }
 
+        /// <summary>Signs Drive out again, as the other tests expect to find it.</summary>
+        public static void DisconnectDrive(App app) => app.Call("driveSignOut", null, "setDriveState");
+
         /// <summary>Adds a source and returns its index.</summary>
         public static int AddSource(App app, string name, string path, DuplicateAction onDuplicate)
         {
@@ -151,6 +154,12 @@ namespace DrivSync.Tests
         {
             var app = App.Instance;
             Cloud.ConnectDrive(app);
+            try { Backup(app); }
+            finally { Cloud.DisconnectDrive(app); }
+        }
+
+        static void Backup(App app)
+        {
             string dir = Cloud.Dir("d5-backup"), name = Path.GetFileName(dir);
             Directory.CreateDirectory(Path.Combine(dir, "sub"));
             File.WriteAllText(Path.Combine(dir, "a.txt"), "first");
