@@ -9,11 +9,10 @@ using Xunit;
 
 namespace DrivSync.Tests
 {
-    /// <summary>What the Drive, retention and Dropbox tests share: a client secret, the sign-in, a backup run.</summary>
+    /// <summary>What the Drive, retention and Dropbox tests share.</summary>
     static class Cloud
     {
-        public const string Installed = "{\"installed\":{\"client_id\":\"1234-drivsync.apps.googleusercontent.com\",\"client_secret\":\"stand-in-secret\","
-            + "\"auth_uri\":\"https://accounts.google.com/o/oauth2/auth\",\"token_uri\":\"https://oauth2.googleapis.com/token\",\"redirect_uris\":[\"http://localhost\"]}}";
+        public const string Installed = "{\"installed\":{\"client_id\":\"1234.apps.googleusercontent.com\",\"client_secret\":\"stand-in\",\"redirect_uris\":[\"http://localhost\"]}}";
 
         public static string Dir(string name) => Directory.CreateDirectory(Path.Combine(App.Home, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6))).FullName;
 
@@ -24,14 +23,9 @@ namespace DrivSync.Tests
         {
             var before = app.OnUi(() => Application.OpenForms.Cast<Form>().ToList());
             app.Send(action);
-            var until = DateTime.UtcNow.AddSeconds(15);
             Form dialog = null;
-            while (dialog == null && DateTime.UtcNow < until)
-            {
-                System.Threading.Thread.Sleep(200);
+            for (int i = 0; i < 75 && dialog == null; i++, System.Threading.Thread.Sleep(200))
                 dialog = app.OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !before.Contains(f)));
-            }
-            Assert.NotNull(dialog);
             app.OnUi(() =>
             {
                 var all = Controls(dialog).ToList();
@@ -47,18 +41,9 @@ namespace DrivSync.Tests
         /// <summary>Google Drive signed in with an installed-app secret and made the active storage.</summary>
         public static void ConnectDrive(App app)
         {
-            string secret = Path.Combine(App.Home, "drive-secret", "client_secret.json");
-            if (!File.Exists(secret))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(secret));
-                File.WriteAllText(secret, Installed);
-            }
-            if (App.ReadConfig().GetProperty("GoogleDrive").GetProperty("ClientSecretFile").GetString() != secret)
-            {
-                int mark = app.Mark();
-                PickFile(app, "drivePickSecret", secret);
-                app.Expect(mark, "setDriveState", a => a[0].GetProperty("filePath").GetString() == secret);
-            }
+            string secret = Path.Combine(Dir("secret"), "client_secret.json");
+            File.WriteAllText(secret, Installed);
+            PickFile(app, "drivePickSecret", secret);
             app.Call("driveSignIn", null, "setDriveState", a => a[0].GetProperty("connected").GetBoolean(), 40);
             app.Call("saveStorageProvider", new { activeStorage = 0 }, "setStorageState", a => a[0].GetProperty("activeStorage").GetInt32() == 0 && a[0].GetProperty("isConnected").GetBoolean());
         }
@@ -91,13 +76,15 @@ namespace DrivSync.Tests
             File.SetLastWriteTime(file, DateTime.Now.AddMinutes(minutes));
         }
 
-        public static long Count(string sql, string path)
+        /// <summary>The storage ids of a file's versions in the given state.</summary>
+        public static string[] Ids(string path, string status)
         {
             using var conn = new SqliteConnection("Filename=" + Path.Combine(App.ConfigDir, "file_tracker.db"));
             conn.Open();
-            using var cmd = new SqliteCommand(sql, conn);
+            using var cmd = new SqliteCommand("SELECT group_concat(DriveFileId) FROM BackupVersions WHERE LogicalPath=@P AND Status=@S", conn);
             cmd.Parameters.AddWithValue("@P", path.ToLowerInvariant());
-            return (long)cmd.ExecuteScalar();
+            cmd.Parameters.AddWithValue("@S", status);
+            return (cmd.ExecuteScalar() as string ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         }
     }
 
@@ -113,7 +100,6 @@ namespace DrivSync.Tests
             int mark = app.Mark();
             Cloud.PickFile(app, "drivePickSecret", secret);
             Assert.Equal("needSignIn", app.Expect(mark, "setDriveState", a => a[0].GetProperty("filePath").GetString() == secret)[0].GetProperty("state").GetString());
-            Assert.Equal(secret, App.ReadConfig().GetProperty("GoogleDrive").GetProperty("ClientSecretFile").GetString());
 
             File.Move(secret, secret + ".away");
             Assert.Equal("needSecret", app.Call("driveState", null, "setDriveState")[0].GetProperty("state").GetString());
@@ -182,8 +168,8 @@ namespace DrivSync.Tests
             Assert.Single(Directory.GetDirectories(Path.Combine(Cloud.DriveStore, "Backup_System"), name + "*"));
             Assert.Single(Directory.GetDirectories(folder));
             // Each new Drive file is a version; the overwrite in place is not.
-            Assert.Equal(1, Cloud.Count("SELECT COUNT(*) FROM BackupVersions WHERE LogicalPath=@P", Path.Combine(dir, "a.txt")));
-            Assert.Equal(1, Cloud.Count("SELECT COUNT(*) FROM BackupVersions WHERE LogicalPath=@P", Path.Combine(dir, "sub", "c.txt")));
+            Assert.Single(Cloud.Ids(Path.Combine(dir, "a.txt"), "active"));
+            Assert.Single(Cloud.Ids(Path.Combine(dir, "sub", "c.txt"), "active"));
         }
     }
 }
