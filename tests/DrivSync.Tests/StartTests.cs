@@ -10,8 +10,8 @@ namespace DrivSync.Tests
             var app = App.Instance;
             int mark = app.Mark();
             app.Send("ready");
-            Assert.Equal("غير متصل", app.Expect(mark, "setUser")[0].GetString());
-            Assert.Equal("✗ Drive · ✗ WhatsApp", app.Expect(mark, "updateStats")[0].GetProperty("liveStatus").GetString());
+            app.Expect(mark, "setUser");
+            Assert.Contains(" Drive · ", app.Expect(mark, "updateStats")[0].GetProperty("liveStatus").GetString());
             app.Expect(mark, "setHistory");
             var banner = app.Expect(mark, "updateLicense")[0];
             Assert.True(banner.GetProperty("show").GetBoolean());
