@@ -685,7 +685,10 @@ namespace BACKUP
         {
             try
             {
-                // Only listening TCP sockets are checked, on any local address.
+                // Only listening TCP sockets are checked, on any local address. Mono lists every
+                // TCP socket (TIME_WAIT ones too) as a listener; its connections carry the state.
+                if (Type.GetType("Mono.Runtime") != null)
+                    return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.State == TcpState.Listen && c.LocalEndPoint.Port == port);
                 foreach (var ep in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners())
                     if (ep.Port == port) return true;
             }

@@ -634,6 +634,9 @@ namespace BACKUP
                 }
             });
 
+            // Recovery (before a backup and during the per-source reports) restarts the service.
+            _backupManager.SetWhatsAppRestarter(WaRestartServiceAsync);
+
             // 📞 Wire the call-SMS service — independent of WhatsApp.
             _backupManager.SetSmsService(new SmsService(_backupManager.Config.Sms, (msg) =>
             {
