@@ -24,19 +24,9 @@ namespace BACKUP
 
         public string GetAuthorizationUrl() => _flow.CreateAuthorizationCodeRequest(RedirectUri).Build().AbsoluteUri;
 
-        /// <summary>True if the URL points at the redirect callback (same host, port and path).</summary>
+        /// <summary>True if the URL is the redirect callback, carrying ?code=… or ?error=….</summary>
         public bool IsRedirectCallback(string url)
-        {
-            if (string.IsNullOrEmpty(url)) return false;
-            try
-            {
-                Uri u = new Uri(url), reg = new Uri(RedirectUri);
-                return u.Host.Equals(reg.Host, StringComparison.OrdinalIgnoreCase)
-                    && u.Port == reg.Port
-                    && u.AbsolutePath.TrimEnd('/').Equals(reg.AbsolutePath.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
-            }
-            catch { return false; }
-        }
+            => url != null && url.StartsWith(RedirectUri, StringComparison.OrdinalIgnoreCase);
 
         public async Task<UserCredential> ExchangeCodeAsync(string code, CancellationToken token = default)
         {
