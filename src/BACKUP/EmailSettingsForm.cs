@@ -241,6 +241,8 @@ namespace BACKUP
             numSmtpPort.Font = new Font(currentFamily, 11f);
             numSmtpPort.Maximum = 65535;
             numSmtpPort.Value = 587;
+            // Numbers read left to right; Mono draws a right-to-left NumericUpDown cut short.
+            numSmtpPort.RightToLeft = RightToLeft.No;
             
             var pnlSpaceSSL = new Panel { Dock = DockStyle.Left, Width = 20 };
             
@@ -320,7 +322,9 @@ namespace BACKUP
 
             // Form
             AutoScaleDimensions = new SizeF(8F, 24F);
-            AutoScaleMode = AutoScaleMode.Font;
+            // The 8×24 base is the Cairo font's; with the fallback font the layout stays as drawn
+            // instead of shrinking until the lower rows are cut off.
+            AutoScaleMode = Program.CairoFamily != null ? AutoScaleMode.Font : AutoScaleMode.None;
             BackColor = Color.White;
             ClientSize = new Size(650, 550);
             Controls.Add(panelContent);
