@@ -214,8 +214,9 @@ namespace BACKUP
         }
 
         /// <summary>
-        /// Background purge: an hour after start-up and then every hour, quarantined versions whose
-        /// window has passed are deleted from Drive, while retention is enabled.
+        /// Background purge: a minute after start-up (once the storage has connected) and then every
+        /// hour, quarantined versions whose window has passed are deleted from Drive, while
+        /// retention is enabled.
         /// </summary>
         private void StartRetentionPurgeTimer()
         {
@@ -224,9 +225,9 @@ namespace BACKUP
             CancellationToken token = _retentionPurgeCts.Token;
             _ = Task.Run(async () =>
             {
-                while (true)
+                for (TimeSpan wait = TimeSpan.FromMinutes(1); ; wait = TimeSpan.FromHours(1))
                 {
-                    try { await Task.Delay(TimeSpan.FromHours(1), token); }
+                    try { await Task.Delay(wait, token); }
                     catch (TaskCanceledException) { return; }
                     try
                     {
