@@ -634,8 +634,11 @@ namespace BACKUP
                 }
             });
 
-            // Recovery (before a backup and during the per-source reports) restarts the service.
+            // Recovery (before a backup, during the per-source reports and from the watchdog)
+            // restarts the service; the watchdog checks it every 30 minutes while WhatsApp
+            // notifications are on.
             _backupManager.SetWhatsAppRestarter(WaRestartServiceAsync);
+            _backupManager.StartWhatsAppMonitoring();
 
             // 📞 Wire the call-SMS service — independent of WhatsApp.
             _backupManager.SetSmsService(new SmsService(_backupManager.Config.Sms, (msg) =>
