@@ -230,7 +230,8 @@ namespace DrivSync.Tests
                 dialog.Controls.OfType<Button>().Single(x => x.Text == "Save").PerformClick();
                 return 0;
             });
-            Assert.Equal("success", app.Expect(mark, "toast")[1].GetString());
+            // The clear's own toast may still come after the mark: wait for the export's.
+            Assert.Equal("success", app.Expect(mark, "toast", a => a[0].GetString().Contains("التصدير"))[1].GetString());
             Assert.Equal(Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes("time,status\n10:00,ok")), File.ReadAllBytes(csv));
         }
 
