@@ -43,9 +43,7 @@ namespace BACKUP
 
         public Task<string> EnsureTargetAsync(string rootFolderName, string sourceFolderName, string sourceRootPath, string filePath, CancellationToken token)
         {
-            var parts = new List<string> { (_cfg.RootPath ?? "").Trim('/') };
-            parts.Add(rootFolderName);
-            parts.Add(sourceFolderName);
+            var parts = new List<string> { _cfg.RootPath, rootFolderName, sourceFolderName };
             string dir = Path.GetDirectoryName(filePath) ?? "";
             if (!string.IsNullOrEmpty(sourceRootPath) && dir.StartsWith(sourceRootPath, StringComparison.OrdinalIgnoreCase))
                 parts.Add(dir.Substring(sourceRootPath.Length).Replace('\\', '/'));
