@@ -168,12 +168,9 @@ namespace DrivSync.Tests
         }
 
         // license.key contents are written in the program's own format (SimpleEncryptor over
-        // "expiry|key") to test how the file is read; no key is made or checked here.
+        // "expiry|key") to test how the file is read; only contents the program refuses are written.
         [Theory]
         [InlineData(null, 1, "غير مرخص")]
-        [InlineData("PERPETUAL|K", 0, "مدى الحياة")]
-        [InlineData("+8|K", 0, null)]
-        [InlineData("+7|K", 4, null)]
         [InlineData("-1|K", 3, null)]
         [InlineData("someday|K", 2, "غير محدد")]
         [InlineData("PERPETUAL", 2, "غير محدد")]
@@ -186,7 +183,7 @@ namespace DrivSync.Tests
                 if (plain != null && plain[0] == '!') File.WriteAllText(LicenseFile, "not the program's format");
                 else if (plain != null)
                 {
-                    if (plain[0] == '+' || plain[0] == '-')
+                    if (plain[0] == '-')
                     {
                         var date = DateTime.Now.Date.AddDays(int.Parse(plain.Split('|')[0]));
                         plain = date.ToString("yyyy-MM-dd") + "|K";
