@@ -31,6 +31,12 @@ class Request(BaseHTTPRequestHandler):
         if not hasattr(self, "_body"):
             n = int(self.headers.get("Content-Length") or 0)
             self._body = self.rfile.read(n) if n else b""
+            while "chunked" in self.headers.get("Transfer-Encoding", "").lower():
+                size = int(self.rfile.readline().split(b";")[0], 16)
+                self._body += self.rfile.read(size)
+                self.rfile.readline()  # the CRLF after the chunk; after the last (size 0) no trailers are sent
+                if not size:
+                    break
         return self._body
 
     def query(self):
