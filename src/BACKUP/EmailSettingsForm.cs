@@ -326,7 +326,7 @@ namespace BACKUP
             // instead of shrinking until the lower rows are cut off.
             AutoScaleMode = Program.CairoFamily != null ? AutoScaleMode.Font : AutoScaleMode.None;
             BackColor = Color.White;
-            ClientSize = new Size(650, 550);
+            ClientSize = new Size(650, 630);
             Controls.Add(panelContent);
             Controls.Add(panelFooter);
             Controls.Add(panelHeader);
