@@ -118,8 +118,10 @@ namespace DrivSync.Tests
             Paired(app);
             app.Call("addWaRecipient", new { phone = Recipients[0] }, "setWhatsAppState");
             string text = "D10 test " + Guid.NewGuid().ToString("N");
+            // A number that does not normalise is refused, not replaced by the first recipient.
+            app.Call("whatsAppSendTest", new { phone = "12", message = text }, "toast", a => a[1].GetString() == "warning");
             app.Call("whatsAppSendTest", new { message = text }, "toast", a => a[1].GetString() == "success");
-            Assert.Contains(Messages(), m => m.GetProperty("message").GetString() == text);
+            Assert.Single(Messages(), m => m.GetProperty("message").GetString() == text);
         }
 
         [Fact]
