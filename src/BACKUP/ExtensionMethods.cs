@@ -29,11 +29,11 @@ namespace Backup
 		{
 			var sb = new StringBuilder(e.Message + "\n");
 
+			// An aggregate's InnerException is the first of its InnerExceptions, so it is not added again.
 			if (e is AggregateException)
 				foreach (var e2 in ((AggregateException)e).InnerExceptions)
 					sb.Append(AllMessages(e2));
-
-			if (e.InnerException != null)
+			else if (e.InnerException != null)
 				sb.Append(AllMessages(e.InnerException));
 
 			return sb.ToString();

@@ -28,6 +28,9 @@ namespace Backup
 
 		static string[] CommandLineToArgs(string commandLine)
 		{
+			// The system call gives the program's own path for an empty line; a blank file holds no arguments.
+			if (string.IsNullOrWhiteSpace(commandLine))
+				return new string[0];
 			int argc;
 			// Strings are split with the Windows command-line quoting rules.
 			var argv = CommandLineToArgvW(commandLine, out argc);

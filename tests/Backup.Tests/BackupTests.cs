@@ -164,13 +164,13 @@ namespace Backup.Tests
 		[Fact]
 		public void FiltersLeaveOutExcludedPaths()
 		{
-			// The longest matching filter decides: "log" excludes log.txt, "log.keep" keeps itself.
-			var src = Tree("a.txt", "skip/b.txt", "log.txt", "log.keep", "sub/c.txt");
-			Ok(Backup(src, "-x", "skip", "-x", "log", "-i", "log.keep"));
+			// A filter names a file or a folder: "skip" leaves out skip/ but not its sibling skip2/.
+			var src = Tree("a.txt", "skip/b.txt", "skip2/d.txt", "log.txt", "sub/c.txt");
+			Ok(Backup(src, "-x", "skip", "-x", "log.txt"));
 
 			var dst = Path.Combine(temp, "dst");
 			Ok(Restore(dst, "-x", "sub"));
-			Assert.Equal(new[] { "/a.txt", "/log.keep" }, Listing(dst).Select(f => f.Split(':')[0]));
+			Assert.Equal(new[] { "/a.txt", "/skip2/d.txt" }, Listing(dst).Select(f => f.Split(':')[0]));
 		}
 
 		[Fact]

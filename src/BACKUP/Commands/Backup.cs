@@ -24,10 +24,11 @@ namespace Backup.Commands
 
 			public static bool IncludePath(IEnumerable<Filter> filters, string path)
 			{
-				// The first filter whose path prefixes this one decides, and a path that no filter
-				// matches is included. Run sorts the list longest path first, so the most specific
-				// filter wins.
-				var match = filters.FirstOrDefault(filter => path.StartsWith(filter.Path, StringComparison.OrdinalIgnoreCase));
+				// The first filter whose path is this path or one of its folders decides, and a path
+				// that no filter matches is included. Run sorts the list longest path first, so the
+				// most specific filter wins.
+				var separator = System.IO.Path.DirectorySeparatorChar;
+				var match = filters.FirstOrDefault(filter => (path + separator).StartsWith(filter.Path.TrimEnd(separator) + separator, StringComparison.OrdinalIgnoreCase));
 				return match == null || match.Include;
 			}
 		}
@@ -54,6 +55,11 @@ namespace Backup.Commands
 			public long TotalSizeUploaded;
 		}
 		Stats stats;
+
+		// The fixed root name and empty namespace keep the XML bytes dependent only on the entries,
+		// so identical directories give identical hashes and are stored once. One serializer
+		// serves every directory: this constructor form builds a new one each time it is called.
+		static readonly XmlSerializer TreeSerializer = new XmlSerializer(typeof(ObjectSpec[]), null, null, new XmlRootAttribute("Objects"), String.Empty);
 
 		LimitedConcurrencyLevelTaskScheduler Scheduler;
 		/// <summary>
@@ -206,9 +212,7 @@ namespace Backup.Commands
 				// write the whole directory spec out to a memory stream
 				var namespaces = new XmlSerializerNamespaces();
 				namespaces.Add("", "");
-				// The fixed root name and empty namespace keep the XML bytes dependent only on the
-				// entries, so identical directories give identical hashes and are stored once.
-				new XmlSerializer(typeof(ObjectSpec[]), null, null, new XmlRootAttribute("Objects"), String.Empty).Serialize(stream, results, namespaces);
+				TreeSerializer.Serialize(stream, results, namespaces);
 				stream.Seek(0, SeekOrigin.Begin);
 
 				// work out the has of the directory spec (used as its unique identifier)
@@ -227,8 +231,8 @@ namespace Backup.Commands
 
 		ObjectSpec BackupFile(AmazonS3Client client, string path)
 		{
-			// The +1 drops the separator that follows Root.
-			Console.WriteLine("Processing {0}...", path.Substring(Root.Length + 1));
+			// The +1 drops the separator that follows Root, which may itself end in one (a drive root).
+			Console.WriteLine("Processing {0}...", path.Substring(Root.TrimEnd(Path.DirectorySeparatorChar).Length + 1));
 
 			using (var file = File.OpenRead(path))
 			{
@@ -314,54 +318,63 @@ namespace Backup.Commands
 						};
 						var initiateResponse = client.InitiateMultipartUpload(initiateRequest);
 
-						var uploadTags = new List<PartETag>();
-
-						// create a reusable 5Mb buffer and a secondary memory stream that we re-use so we don't do thousands of memory allocations
-						var buff = new byte[5 * 1024 * 1024];
-						// This stream wraps the fixed 5 MiB array and cannot grow. SetLength trims
-						// each part to the bytes actually read.
-						using (var uploadStream = new MemoryStream(buff))
+						// A failed part or completion aborts the upload, so no stored parts are left behind.
+						try
 						{
-							// upload each part
-							for (long i = 0; i < buffer.Length; i += 5 * 1024 * 1024)
+							var uploadTags = new List<PartETag>();
+
+							// create a reusable 5Mb buffer and a secondary memory stream that we re-use so we don't do thousands of memory allocations
+							var buff = new byte[5 * 1024 * 1024];
+							// This stream wraps the fixed 5 MiB array and cannot grow. SetLength trims
+							// each part to the bytes actually read.
+							using (var uploadStream = new MemoryStream(buff))
 							{
-								// write this chunk into our secondary memory stream
-								Console.WriteLine("Uploading {0} ({1}/{2})...", objectSpec.Name, i / (5 * 1024 * 1024) + 1, (buffer.Length / (5 * 1024 * 1024) + 1));
-								// Every read returns a full 5 MiB except the last. For example, 12
-								// MiB uploads as parts 1, 2 and 3 of 5, 5 and 2 MiB.
-								var n = buffer.Read(buff, 0, buff.Length);
-								uploadStream.Seek(0, SeekOrigin.Begin);
-								uploadStream.SetLength(n);
-
-								// upload the chunk
-								var uploadRequest = new UploadPartRequest
+								// upload each part
+								for (long i = 0; i < buffer.Length; i += 5 * 1024 * 1024)
 								{
-									BucketName = Bucket,
-									InputStream = uploadStream,
-									Key = name,
-									PartNumber = (int)(i / (5 * 1024 * 1024)) + 1,
-									PartSize = uploadStream.Length,
-									UploadId = initiateResponse.UploadId,
-									Timeout = Timeout.InfiniteTimeSpan, // no timeout - on slow/large connections the put could take longer than the default 2 minute timeout
-									ReadWriteTimeout = TimeSpan.FromMilliseconds(1200000), // 20 minute read/write timeout (also should be slow to PUT lots of data)
-								};
-								var uploadResponse = client.UploadPart(uploadRequest);
+									// write this chunk into our secondary memory stream
+									Console.WriteLine("Uploading {0} ({1}/{2})...", objectSpec.Name, i / (5 * 1024 * 1024) + 1, (buffer.Length / (5 * 1024 * 1024) + 1));
+									// Every read returns a full 5 MiB except the last. For example, 12
+									// MiB uploads as parts 1, 2 and 3 of 5, 5 and 2 MiB.
+									var n = buffer.Read(buff, 0, buff.Length);
+									uploadStream.Seek(0, SeekOrigin.Begin);
+									uploadStream.SetLength(n);
 
-								// The collected part numbers and ETags are needed to complete the
-								// upload.
-								uploadTags.Add(new PartETag(uploadResponse.PartNumber, uploadResponse.ETag));
+									// upload the chunk
+									var uploadRequest = new UploadPartRequest
+									{
+										BucketName = Bucket,
+										InputStream = uploadStream,
+										Key = name,
+										PartNumber = (int)(i / (5 * 1024 * 1024)) + 1,
+										PartSize = uploadStream.Length,
+										UploadId = initiateResponse.UploadId,
+										Timeout = Timeout.InfiniteTimeSpan, // no timeout - on slow/large connections the put could take longer than the default 2 minute timeout
+										ReadWriteTimeout = TimeSpan.FromMilliseconds(1200000), // 20 minute read/write timeout (also should be slow to PUT lots of data)
+									};
+									var uploadResponse = client.UploadPart(uploadRequest);
+
+									// The collected part numbers and ETags are needed to complete the
+									// upload.
+									uploadTags.Add(new PartETag(uploadResponse.PartNumber, uploadResponse.ETag));
+								}
 							}
-						}
 
-						// complete the upload
-						var completeRequest = new CompleteMultipartUploadRequest
+							// complete the upload
+							var completeRequest = new CompleteMultipartUploadRequest
+							{
+								BucketName = Bucket,
+								Key = name,
+								PartETags = uploadTags,
+								UploadId = initiateResponse.UploadId,
+							};
+							client.CompleteMultipartUpload(completeRequest);
+						}
+						catch
 						{
-							BucketName = Bucket,
-							Key = name,
-							PartETags = uploadTags,
-							UploadId = initiateResponse.UploadId,
-						};
-						client.CompleteMultipartUpload(completeRequest);
+							client.AbortMultipartUpload(new AbortMultipartUploadRequest { BucketName = Bucket, Key = name, UploadId = initiateResponse.UploadId });
+							throw;
+						}
 					}
 
 					// This counts bytes sent after compression and encryption, not the file's

@@ -49,6 +49,9 @@ namespace Backup.Commands
 
         private bool Incremental;
 
+        // One serializer serves every tree: this constructor form builds a new one each time it is called.
+        private static readonly XmlSerializer TreeSerializer = new XmlSerializer(typeof(ObjectSpec[]), new XmlRootAttribute("Objects"));
+
         private Stats stats = new Stats();
 
         private class Stats
@@ -156,7 +159,7 @@ namespace Backup.Commands
                     throw new Exception(string.Format("Hash mismatch for tree object \"{0}\"", path), e);
                 }
 
-                objects = (ObjectSpec[])new XmlSerializer(typeof(ObjectSpec[]), new XmlRootAttribute("Objects")).Deserialize(stream);
+                objects = (ObjectSpec[])TreeSerializer.Deserialize(stream);
             }
 
             var tasks = objects
@@ -181,7 +184,7 @@ namespace Backup.Commands
         {
             if (Common.Filter.IncludePath(Filters, path))
             {
-                Console.WriteLine("Processing {0}...", path.Substring(this.Root.Length + 1));
+                Console.WriteLine("Processing {0}...", path.Substring(this.Root.TrimEnd(Path.DirectorySeparatorChar).Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
 
                 if (this.Incremental)
@@ -196,7 +199,7 @@ namespace Backup.Commands
                     }
                 }
 
-                Console.WriteLine("Restoring {0}...", path.Substring(this.Root.Length + 1));
+                Console.WriteLine("Restoring {0}...", path.Substring(this.Root.TrimEnd(Path.DirectorySeparatorChar).Length + 1));
                 using (var stream = File.Open(path, FileMode.Create))
                 {
                     try
