@@ -105,7 +105,7 @@ namespace BACKUP
         {
             // Cancels any earlier watchdog so only one loop polls the service at a time.
             _monitorCts?.Cancel();
-            _monitorCts = new CancellationTokenSource();
+            var cts = _monitorCts = new CancellationTokenSource();
 
             // WATCHDOG INTERVAL: 30 دقيقة (30 * 60000)
             const int CHECK_INTERVAL_MS = 30 * 60000;
@@ -114,9 +114,9 @@ namespace BACKUP
             {
                 await LogDebugAsync("👀 بدء مراقب خدمة الواتساب (Watchdog)...");
 
-                // The loop reads _monitorCts each time, so a later call to StartWhatsAppMonitoring
-                // that replaces the source also ends an older loop once it is cancelled.
-                while (!_monitorCts.Token.IsCancellationRequested)
+                // The loop keeps its own source, so a later call to StartWhatsAppMonitoring that
+                // cancels it ends this loop even while a newer one runs.
+                while (!cts.Token.IsCancellationRequested)
                 {
                     try
                     {
@@ -146,10 +146,10 @@ namespace BACKUP
                     catch (Exception) { }
 
                     // 🔴 WATCHDOG INTERVAL: انتظار 30 دقيقة
-                    try { await Task.Delay(CHECK_INTERVAL_MS, _monitorCts.Token); }
+                    try { await Task.Delay(CHECK_INTERVAL_MS, cts.Token); }
                     catch (TaskCanceledException) { break; }
                 }
-            }, _monitorCts.Token);
+            }, cts.Token);
         }
 
         private async Task<bool> IsWhatsAppServiceRunning()
@@ -352,6 +352,7 @@ namespace BACKUP
                             // colliding. The archive is removed in finally, even on failure or
                             // cancellation.
                             tempZip = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.zip");
+                            isZip = true;
                             await Task.Run(() =>
                             {
                                 using var archive = System.IO.Compression.ZipFile.Open(tempZip, System.IO.Compression.ZipArchiveMode.Create);
@@ -365,7 +366,6 @@ namespace BACKUP
                             // The remote name gets ".zip" appended to the full original name, e.g.
                             // report.docx becomes report.docx.zip.
                             uploadName += ".zip";
-                            isZip = true;
                         }
 
                         updateStatus?.Invoke($"☁️ {local.FileName} ({current}/{total})");
@@ -707,9 +707,9 @@ namespace BACKUP
         }
         public void SaveConfig()
         {
+            // A failed write is thrown to the caller, so a save is never reported as done when it was not.
             try { File.WriteAllText(_configPath, JsonSerializer.Serialize(Config, new JsonSerializerOptions { WriteIndented = true })); }
-            catch { }
-            _emailService = new EmailService(Config.Email, msg => LogDebugAsync(msg));
+            finally { _emailService = new EmailService(Config.Email, msg => LogDebugAsync(msg)); }
         }
         private void LoadDefaultConfig()
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -30,6 +31,9 @@ namespace BACKUP
 
         public BackupSchedulerConfig GetConfig() => _config;
 
+        // Timer callbacks call Start on pool threads while the window may call it too, so Start and
+        // Stop run one at a time.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Start()
         {
             // Stop comes first so that calling Start again, after a config change or a finished
@@ -54,6 +58,7 @@ namespace BACKUP
                 }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Stop()
         {
             _globalTimer?.Dispose();
@@ -75,6 +80,8 @@ namespace BACKUP
             _config.TimeOfDay = newConfig.TimeOfDay ?? "02:00";
             _config.WeekDays = newConfig.WeekDays ?? new[] { 0, 1, 2, 3, 4 };
             _config.DayOfMonth = newConfig.DayOfMonth;
+            // A changed schedule starts a new countdown.
+            _config.NextRun = DateTime.MinValue;
             _backupManager.SaveConfig();
             Start();
         }
@@ -88,7 +95,9 @@ namespace BACKUP
 
         private void ScheduleGlobalTimer()
         {
-            TimeSpan delay = CalculateTimeUntilNextRun(_config);
+            // A countdown still under way keeps its time, so rebuilding the timers after another
+            // schedule's run does not start it again.
+            TimeSpan delay = _config.NextRun > DateTime.Now ? _config.NextRun - DateTime.Now : CalculateTimeUntilNextRun(_config);
             _config.NextRun = DateTime.Now.Add(delay);
             // This is a one-shot timer that fires on a thread-pool thread. The async void lambda
             // means any exception not caught in RunBackupAsync cannot be observed here.
@@ -104,7 +113,7 @@ namespace BACKUP
             var src = sources[sourceIndex];
             if (src.Schedule == null) return;
 
-            TimeSpan delay = CalculateTimeUntilNextRun(src.Schedule);
+            TimeSpan delay = src.Schedule.NextRun > DateTime.Now ? src.Schedule.NextRun - DateTime.Now : CalculateTimeUntilNextRun(src.Schedule);
             src.Schedule.NextRun = DateTime.Now.Add(delay);
 
             // The filter compares by reference to the captured source object. If the Sources list
@@ -132,9 +141,9 @@ namespace BACKUP
             {
                 var sources = _backupManager.Config.Sources ?? new List<BackupSource>();
                 // Each source's IsEnabled flag is captured here so the filter can narrow the run,
-                // and the finally block below restores it. StartBackup reads IsEnabled to pick
-                // what to copy, so a run without the restore would leave unmatched sources
-                // disabled in the saved config.
+                // and the finally block below restores and saves it. StartBackup reads IsEnabled to
+                // pick what to copy, and a save made during the run (or a failed run) would
+                // otherwise leave unmatched sources disabled in the saved config.
                 bool[] originalEnabled = sources.Select(s => s.IsEnabled).ToArray();
                 try
                 {
@@ -160,6 +169,7 @@ namespace BACKUP
                 {
                     for (int i = 0; i < sources.Count; i++)
                         sources[i].IsEnabled = originalEnabled[i];
+                    _backupManager.SaveConfig();
                 }
 
                 _config.LastRun = DateTime.Now;
@@ -177,9 +187,9 @@ namespace BACKUP
             finally
             {
                 _runLock.Release();
-                // Start runs after every run, whether it succeeded or failed, and rebuilds all
-                // one-shot timers. This is the only way a schedule repeats, because each timer is
-                // created with period Timeout.Infinite.
+                // Start runs after every run, whether it succeeded or failed, and rebuilds the
+                // one-shot timers; those that have fired get their next time. This is the only way
+                // a schedule repeats, because each timer is created with period Timeout.Infinite.
                 Start();
             }
         }

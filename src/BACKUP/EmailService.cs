@@ -35,7 +35,7 @@ namespace BACKUP
                     Credentials = new NetworkCredential(_config.Username, _config.Password)
                 };
 
-                var mail = new MailMessage
+                using var mail = new MailMessage
                 {
                     From = new MailAddress(_config.SenderEmail),
                     Subject = subject,

@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace BACKUP
@@ -283,8 +284,8 @@ namespace BACKUP
             if (string.IsNullOrWhiteSpace(c.CustomUrl))
                 return new SmsResult { Success = false, Message = "URL غير محدّد" };
 
-            // Placeholders in the URL are percent-encoded because they land in a query string,
-            // while the body placeholders below are inserted raw.
+            // Placeholders in the URL are percent-encoded because they land in a query string; the
+            // body placeholders below are escaped for the body's kind.
             string url = Replace(c.CustomUrl, to, msg, c);
             HttpResponseMessage resp;
             if ((c.CustomMethod ?? "POST").Trim().ToUpperInvariant() == "GET")
@@ -293,17 +294,18 @@ namespace BACKUP
             }
             else
             {
-                // Values are inserted without JSON or form escaping, so a message holding quotes
-                // or '&' can break a JSON or form body template.
-                string body = (c.CustomBody ?? "")
-                    .Replace("{recipient}", DigitsOnly(to))
-                    .Replace("{message}", msg)
-                    .Replace("{sender}", c.SenderId ?? "");
-                // The content type is guessed from the first non-space character: '{' or '[' means
-                // JSON, anything else is sent as form-urlencoded.
+                string Fill(Func<string, string> escape) => (c.CustomBody ?? "")
+                    .Replace("{recipient}", escape(DigitsOnly(to)))
+                    .Replace("{message}", escape(msg))
+                    .Replace("{sender}", escape(c.SenderId ?? ""));
+                // The content type is guessed from the first non-space character of the filled
+                // body: '{' or '[' means JSON, anything else is sent as form-urlencoded. Values
+                // are then escaped for that kind, so quotes or '&' in them keep the body whole.
+                string raw = Fill(v => v).TrimStart();
+                bool json = raw.StartsWith("{") || raw.StartsWith("[");
+                string body = Fill(json ? v => JsonEncodedText.Encode(v, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString() : Uri.EscapeDataString);
                 using var content = new StringContent(body, Encoding.UTF8,
-                    body.TrimStart().StartsWith("{") || body.TrimStart().StartsWith("[")
-                        ? "application/json" : "application/x-www-form-urlencoded");
+                    json ? "application/json" : "application/x-www-form-urlencoded");
                 resp = await _http.PostAsync(url, content);
             }
             string respBody = await resp.Content.ReadAsStringAsync();

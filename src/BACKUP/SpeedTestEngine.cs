@@ -101,7 +101,7 @@ namespace BACKUP
                 }
 
                 var credential = GoogleCredential.FromFile(jsonPath).CreateScoped(DriveService.ScopeConstants.Drive);
-                var service = new DriveService(new BaseClientService.Initializer()
+                using var service = new DriveService(new BaseClientService.Initializer()
                 {
                     HttpClientInitializer = credential,
                     ApplicationName = "BACKUP_SPEED_TEST",
@@ -182,7 +182,9 @@ namespace BACKUP
                 string downloadFile = Path.Combine(Path.GetTempPath(), $"sync_speedtest_download_{Guid.NewGuid()}.tmp");
                 using (var fileStream = new FileStream(downloadFile, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
                 {
-                    await service.Files.Get(driveFileId).DownloadAsync(fileStream);
+                    // A failed download comes back as a status, and is thrown so no speed is rated.
+                    var download = await service.Files.Get(driveFileId).DownloadAsync(fileStream);
+                    if (download.Status == Google.Apis.Download.DownloadStatus.Failed) throw download.Exception;
                 }
 
                 downloadSw.Stop();

@@ -200,7 +200,7 @@ namespace DrivSync.Tests
         }
 
         [Fact]
-        public void GenericProviderFillsItsTemplateEncodedInTheUrlAndRawInTheBody()
+        public void GenericProviderFillsItsTemplateEncodedInTheUrlAndEscapedInTheBody()
         {
             var app = App.Instance;
             const string sender = "Drv Sync&Co";
@@ -214,8 +214,16 @@ namespace DrivSync.Tests
             digits = NewDigits(11);
             UseGateway(app, Gateway, "POST", "to={recipient}&text={message}&from={sender}", sender);
             Assert.Equal("success", SmsTest(app, "+" + digits));
-            string body = Assert.Single(SmsLog(), s => s.body.Contains(digits)).body;
-            Assert.Contains(body, TestSms.Select(t => $"to={digits}&text={t}&from={sender}"));
+            var form = Assert.Single(SmsLog(), s => s.body.Contains(digits)).body.Split('&').Select(f => f.Split('=')).ToDictionary(f => f[0], f => Uri.UnescapeDataString(f[1]));
+            Assert.Equal(digits, form["to"]);
+            Assert.Contains(form["text"], TestSms);
+            Assert.Equal(sender, form["from"]);
+
+            digits = NewDigits(11);
+            UseGateway(app, Gateway, "POST", "{\"to\":\"{recipient}\",\"from\":\"{sender}\"}", "Drv \"Sync\"");
+            Assert.Equal("success", SmsTest(app, "+" + digits));
+            var json = JsonDocument.Parse(Assert.Single(SmsLog(), s => s.body.Contains(digits)).body).RootElement;
+            Assert.Equal("Drv \"Sync\"", json.GetProperty("from").GetString());
         }
 
         [Fact]

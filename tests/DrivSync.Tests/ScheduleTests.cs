@@ -73,10 +73,11 @@ namespace DrivSync.Tests
             var app = App.Instance;
             string own = B2.Unique("d4-own"), other = B2.Unique("d4-other"), off = B2.Unique("d4-off");
             B2.Use(app, own);
-            app.Call("saveSchedule", new { mode = 0 }, "setConfig");
             B2.AddSource(app, new { name = other, path = B2.Folder(other, "o.txt") }, other);
             int offIndex = B2.AddSource(app, new { name = off, path = B2.Folder(off, "x.txt") }, off);
             app.Call("togglePath", new { index = offIndex, enabled = false }, "setPaths");
+            // The global interval countdown goes on beside the source's own schedule.
+            var globalNext = NextRun(app, new { mode = 1, intervalHours = 5, runOnWeekends = true, notifyOnCompletion = false });
             try
             {
                 // The schedule is set to the next minute; close to a minute's end, wait for the next one.
@@ -90,8 +91,9 @@ namespace DrivSync.Tests
                 Assert.True(B2.Saved(own).GetProperty("IsEnabled").GetBoolean());
                 Assert.True(B2.Saved(other).GetProperty("IsEnabled").GetBoolean());
                 Assert.False(B2.Saved(off).GetProperty("IsEnabled").GetBoolean());
+                Assert.Equal(globalNext.ToString("yyyy-MM-dd HH:mm"), app.Call("getConfig", null, "setConfig")[0].GetProperty("scheduler").GetProperty("nextRun").GetString());
             }
-            finally { foreach (var n in new[] { own, other, off }) B2.Delete(app, n); }
+            finally { app.Call("saveSchedule", new { mode = 0 }, "setConfig"); foreach (var n in new[] { own, other, off }) B2.Delete(app, n); }
         }
 
         [Fact]
