@@ -229,6 +229,7 @@ namespace BACKUP
             SetupBox(txtSmtpServer, "smtp.gmail.com", 0);
             SetupBox(txtUsername, "", 2);
             SetupBox(txtPassword, "", 3);
+            txtPassword.UseSystemPasswordChar = true;
             SetupBox(txtSenderEmail, "", 4);
 
             // Port and SSL container
@@ -287,7 +288,7 @@ namespace BACKUP
             panelFooter.Height = 80;
             panelFooter.BackColor = Color.WhiteSmoke;
             panelFooter.Padding = new Padding(20, 15, 20, 15);
-            panelFooter.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Color.LightGray), 0, 0, panelFooter.Width, 0);
+            panelFooter.Paint += (s, e) => e.Graphics.DrawLine(Pens.LightGray, 0, 0, panelFooter.Width, 0);
 
             void SetupButton(Guna.UI2.WinForms.Guna2Button btn, string text, Color color)
             {

@@ -356,7 +356,7 @@ namespace BACKUP
 
                 }
 
-                catch { }
+                catch (Exception ex) { e.Node.Nodes.Add(new TreeNode(ex.Message) { ForeColor = Color.Red }); }
 
             }
 
@@ -390,6 +390,12 @@ namespace BACKUP
             // The list is cleared before the read. If an exception occurs midway, the list keeps
             // only the items added so far.
             _listView.Items.Clear();
+            // The file icons are made again on every load, so each badge shows the file's current
+            // status and the lists hold only this folder's files beside the folder icon.
+            _imageListSmall.Images.Clear();
+            _imageListLarge.Images.Clear();
+            _imageListSmall.Images.Add("folder", CreateFolderIcon(16));
+            _imageListLarge.Images.Add("folder", CreateFolderIcon(32));
 
 
 
@@ -443,9 +449,7 @@ namespace BACKUP
 
                     // Using Overlay approach
                     string key = file.FullName; // Unique key per file
-                    // Images are keyed by full path and added only once. The badge therefore shows
-                    // the status from when the file was first listed, while the status text below
-                    // is recomputed on every load.
+                    // Images are keyed by full path and made once per load.
                     if (!_imageListSmall.Images.ContainsKey(key))
                     {
                         _imageListSmall.Images.Add(key, GetFileIconWithOverlay(file.FullName, status, _imageListSmall.ImageSize.Width));
@@ -486,8 +490,9 @@ namespace BACKUP
             {
                 MessageBox.Show("لا تملك صلاحية الوصول لهذا المجلد.", "وصول مرفوض", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "خطأ", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
         
@@ -500,8 +505,8 @@ namespace BACKUP
                 gfx.SmoothingMode = SmoothingMode.AntiAlias;
                 
                 // Draw folder shape
-                var folderBrush = new SolidBrush(Color.FromArgb(255, 230, 180, 80)); // Folder Yellow
-                var folderPen = new Pen(Color.FromArgb(200, 180, 130, 50), 1);
+                using var folderBrush = new SolidBrush(Color.FromArgb(255, 230, 180, 80)); // Folder Yellow
+                using var folderPen = new Pen(Color.FromArgb(200, 180, 130, 50), 1);
 
                 // Any size of 16 or less uses the 16-pixel layout; anything larger uses the
                 // 32-pixel layout. Only 16 and 32 fit exactly.
@@ -588,7 +593,8 @@ namespace BACKUP
                     int badgeY = overlayIcon.Height - badgeSize; // Bottom edge
 
                     // Draw Shadow
-                    g.FillEllipse(new SolidBrush(Color.FromArgb(100, 0, 0, 0)), badgeX + 1, badgeY + 1, badgeSize, badgeSize);
+                    using (var shadow = new SolidBrush(Color.FromArgb(100, 0, 0, 0)))
+                        g.FillEllipse(shadow, badgeX + 1, badgeY + 1, badgeSize, badgeSize);
                     
                     // Draw Badge Background
                     using (var brush = new SolidBrush(overlayColor))
@@ -615,6 +621,7 @@ namespace BACKUP
                     }
                 }
             }
+            baseIcon.Dispose();
 
             return overlayIcon;
         }
@@ -634,7 +641,8 @@ namespace BACKUP
                         int target = size == IconSize.Large ? 32 : 16;
                         // The associated icon is rescaled to exactly 16 or 32 pixels, whatever
                         // size it comes in.
-                        return new Bitmap(icon.ToBitmap(), new Size(target, target));
+                        using (var full = icon.ToBitmap())
+                            return new Bitmap(full, new Size(target, target));
                     }
                 }
             }

@@ -58,7 +58,7 @@ public partial class Form1 : Form
             }).ToList();
             WebSetHistory(rows);
         }
-        catch { }
+        catch (Exception ex) { AppendLog("UpdateBackupHistoryList error: " + ex.Message, "ERROR"); }
     }
     long GetTotalUploadedFilesFromDB()
     {
@@ -139,7 +139,7 @@ public partial class Form1 : Form
                 liveStatus
             });
         }
-        catch { }
+        catch (Exception ex) { AppendLog("UpdateDashboardStats error: " + ex.Message, "ERROR"); }
     }
 
     string GetRelativeTime(DateTime date)
@@ -172,7 +172,7 @@ public partial class Form1 : Form
     void BtnSettings_Click(object sender, EventArgs e)
     {
         if (_backupManager == null) return;
-        var form = new SettingsForm(_backupManager);
+        using var form = new SettingsForm(_backupManager);
         if (form.ShowDialog() == DialogResult.OK)
             InitializeGoogleDriveAsync(true);
     }
@@ -181,7 +181,7 @@ public partial class Form1 : Form
     {
         if (_backupScheduler == null) return;
         // Stats refresh after the modal closes, whatever the dialog result.
-        var form = new SchedulerForm(_backupScheduler); form.ShowDialog(); UpdateDashboardStats();
+        using var form = new SchedulerForm(_backupScheduler); form.ShowDialog(); UpdateDashboardStats();
     }
 
     void BtnWhatsApp_Click(object sender, EventArgs e)
@@ -200,7 +200,7 @@ public partial class Form1 : Form
     void BtnEmail_Click(object sender, EventArgs e)
     {
         if (_backupManager == null) return;
-        var form = new EmailSettingsForm(_backupManager); form.ShowDialog();
+        using var form = new EmailSettingsForm(_backupManager); form.ShowDialog();
     }
 
     void BtnFileBrowser_Click(object sender, EventArgs e)
@@ -295,9 +295,10 @@ public partial class Form1 : Form
 
     async void Form1_LoadAsync(object? sender, EventArgs e)
     {
-        // Without the mutex the form closes before any initialisation runs.
+        // Without the mutex the form closes before any initialisation runs, with no prompt.
         if (_appMutex == null)
         {
+            _isClosingCompletely = true;
             Close();
             return;
         }

@@ -153,9 +153,10 @@ namespace BACKUP
                 }
 
                 var list = _backupManager.Config.Sources ?? (_backupManager.Config.Sources = new List<BackupSource>());
-                // For an existing index, target is the list element itself, so the assignments
-                // below change it in memory even if the path check later returns early.
-                BackupSource target = (index >= 0 && index < list.Count) ? list[index] : new BackupSource();
+                // For an existing index, target is a copy of the list element, so a save that the
+                // path check below refuses leaves the source as it was.
+                bool isNew = index < 0 || index >= list.Count;
+                BackupSource target = isNew ? new BackupSource() : JsonSerializer.Deserialize<BackupSource>(JsonSerializer.Serialize(list[index]));
 
                 // Only Name, Path and IsCritical fall back to the current value. Every other field
                 // falls back to a fixed default, so a payload that leaves out a field resets it.
@@ -191,6 +192,8 @@ namespace BACKUP
                     cfg.RunOnWeekends = true;
                     cfg.NotifyOnCompletion = false;
                     cfg.MaxBackups = 100;
+                    // A changed schedule starts a new countdown.
+                    cfg.NextRun = DateTime.MinValue;
                     // When weekDays is absent the old days are kept. When it is sent, non-numbers
                     // and values outside 0..6 are dropped, and a list left empty becomes days
                     // 0..4.
@@ -212,11 +215,14 @@ namespace BACKUP
                     return;
                 }
                 if (string.IsNullOrWhiteSpace(target.Name))
-                    target.Name = Path.GetFileName(target.Path.TrimEnd(Path.DirectorySeparatorChar)) ?? "Backup";
+                {
+                    // A drive root has no folder name, so it is named "Backup".
+                    string folderName = Path.GetFileName(target.Path.TrimEnd(Path.DirectorySeparatorChar));
+                    target.Name = string.IsNullOrEmpty(folderName) ? "Backup" : folderName;
+                }
 
-                // This is the same range test as above, so an index of -1 or past the end appends
-                // the source.
-                if (index < 0 || index >= list.Count)
+                // An index of -1 or past the end appends the source.
+                if (isNew)
                     list.Add(target);
                 else
                     list[index] = target;
@@ -226,8 +232,8 @@ namespace BACKUP
                 // from now on.
                 _backupScheduler?.Start();
                 WebToast(_uiLang == "ar"
-                    ? (index < 0 ? "تمت إضافة المسار ✅" : "تم تحديث المسار ✅")
-                    : (index < 0 ? "Path added ✅" : "Path updated ✅"), "success");
+                    ? (isNew ? "تمت إضافة المسار ✅" : "تم تحديث المسار ✅")
+                    : (isNew ? "Path added ✅" : "Path updated ✅"), "success");
                 PushPathsToWeb();
                 InvokeJs("DrivSync.closePathEditor()");
                 _ = UpdateDashboardStats();
@@ -369,7 +375,7 @@ namespace BACKUP
                         cloudType = string.IsNullOrWhiteSpace(s.DriveFolderId)
                             ? (ar ? "سحابي" : "Cloud")
                             : (ar ? "Drive" : "Drive"),
-                        schedule = ScheduleSummary(s.UseGlobalSchedule ? null : s.Schedule, ar),
+                        schedule = ScheduleSummary(s.UseGlobalSchedule ? globalSched : s.Schedule, ar),
                         lastRun = lastH != null ? new
                         {
                             date = lastH.Date.ToString("yyyy-MM-dd HH:mm"),
@@ -446,8 +452,7 @@ namespace BACKUP
 
         private string ScheduleSummary(BackupSchedulerConfig cfg, bool ar)
         {
-            // A null config means the global schedule, and it is shown as Manual here, the same as
-            // a disabled one.
+            // A missing or disabled schedule is shown as Manual.
             if (cfg == null || !cfg.IsEnabled || cfg.Mode == ScheduleMode.Manual)
                 return ar ? "يدوي" : "Manual";
             return cfg.Mode switch

@@ -37,6 +37,8 @@ namespace BACKUP
         private WhatsAppForm _whatsAppForm;
         private FileBrowserForm _fileBrowserForm;
         private long _lastSyncedHistoryId;
+        // One sync at a time, so two runs never send the same rows or overwrite each other's cursor.
+        private readonly SemaphoreSlim _syncLock = new SemaphoreSlim(1, 1);
         private bool _isBackupRunning;
         private bool _isClosingCompletely;
         private CancellationTokenSource _cts;
@@ -302,6 +304,7 @@ namespace BACKUP
         {
             if (!_api.IsAuthenticated) { AppendLog("[Sync] not authenticated — skip", "INFO"); return; }
             if (_backupManager == null) { AppendLog("[Sync] backup manager null — skip", "INFO"); return; }
+            await _syncLock.WaitAsync();
             try
             {
                 EnsureSyncCursorLoaded();
@@ -395,6 +398,7 @@ namespace BACKUP
             {
                 AppendLog("[Sync] exception: " + ex.Message, "ERROR");
             }
+            finally { _syncLock.Release(); }
         }
 
         // Best-effort MIME from extension for the cloud "نوع الملف" column and file icons.
@@ -475,13 +479,15 @@ namespace BACKUP
             System.Threading.Tasks.Task.Run(() =>
             {
                 // The waiter runs on a pool thread and blocks in WaitOne. It stops once the form
-                // is disposed or any exception is thrown, for example when BeginInvoke fails.
+                // is disposed or any exception is thrown; a signal that comes before the window
+                // has a handle is skipped, since BeginInvoke would fail.
                 while (_bringToFrontEvent != null)
                 {
                     try
                     {
                         if (!_bringToFrontEvent.WaitOne()) continue;
                         if (this.IsDisposed) break;
+                        if (!this.IsHandleCreated) continue;
                         // The window must be shown on the UI thread, so the call is marshalled
                         // with BeginInvoke rather than made directly.
                         this.BeginInvoke((MethodInvoker)delegate { ShowWindowSelf(); });

@@ -148,6 +148,8 @@ namespace BACKUP
                 else
                     await _webView.EnsureCoreWebView2Async();
 
+                // The window may have been closed while the browser started.
+                if (IsDisposed) return;
                 var core = _webView.CoreWebView2;
 
                 core.Settings.AreDefaultContextMenusEnabled = false;
@@ -163,6 +165,7 @@ namespace BACKUP
             }
             catch (Exception ex)
             {
+                if (IsDisposed) return;
                 MessageBox.Show(this,
                     "تعذّر تحميل صفحة تسجيل الدخول:\n" + ex.Message +
                     "\n\nتأكد من تثبيت Microsoft Edge WebView2 Runtime.",

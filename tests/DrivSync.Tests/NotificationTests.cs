@@ -113,6 +113,7 @@ namespace DrivSync.Tests
                     var grid = all.OfType<TableLayoutPanel>().Single();
                     var boxes = all.OfType<Guna.UI2.WinForms.Guna2TextBox>().ToDictionary(b => grid.GetRow(b));
                     Assert.Equal("mail.invalid", boxes[0].Text);
+                    Assert.True(boxes[3].UseSystemPasswordChar);
                     boxes[0].Text = "127.0.0.1";
                     boxes[4].Text = sender;
                     all.OfType<NumericUpDown>().Single().Value = 2525;

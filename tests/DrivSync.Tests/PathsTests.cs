@@ -41,6 +41,15 @@ namespace DrivSync.Tests
             var toast = app.Call("savePath", new { index = -1, source = new { name = "nothing", path = "" } }, "toast");
             Assert.Equal("warning", toast[1].GetString());
             Assert.DoesNotContain(App.ReadConfig().GetProperty("Backup").GetProperty("SourcePaths").EnumerateArray(), s => s.GetProperty("Name").GetString() == "nothing");
+
+            // A refused edit of a saved source leaves it as it was, for the next save too.
+            string dir = Directory.CreateDirectory(Path.Combine(App.Home, "d2-kept")).FullName;
+            int index = IndexOf(app.Call("savePath", new { index = -1, source = new { name = "D2 kept", path = dir } }, "setPaths", a => IndexOf(a[0], "D2 kept") >= 0)[0], "D2 kept");
+            Assert.Equal("warning", app.Call("savePath", new { index, source = new { name = "D2 emptied", path = "" } }, "toast")[1].GetString());
+            var row = app.Call("togglePath", new { index, enabled = true }, "setPaths")[0][index];
+            Assert.Equal(("D2 kept", dir), (row.GetProperty("name").GetString(), row.GetProperty("path").GetString()));
+            Assert.Equal(dir, SavedSource("D2 kept").GetProperty("Path").GetString());
+            app.Call("deletePath", new { index }, "setPaths", a => IndexOf(a[0], "D2 kept") < 0);
         }
     }
 }
