@@ -95,9 +95,7 @@ namespace BACKUP
 
         private void ScheduleGlobalTimer()
         {
-            // A countdown still under way keeps its time, so rebuilding the timers after another
-            // schedule's run does not start it again.
-            TimeSpan delay = _config.NextRun > DateTime.Now ? _config.NextRun - DateTime.Now : CalculateTimeUntilNextRun(_config);
+            TimeSpan delay = CalculateTimeUntilNextRun(_config);
             _config.NextRun = DateTime.Now.Add(delay);
             // This is a one-shot timer that fires on a thread-pool thread. The async void lambda
             // means any exception not caught in RunBackupAsync cannot be observed here.
@@ -113,7 +111,7 @@ namespace BACKUP
             var src = sources[sourceIndex];
             if (src.Schedule == null) return;
 
-            TimeSpan delay = src.Schedule.NextRun > DateTime.Now ? src.Schedule.NextRun - DateTime.Now : CalculateTimeUntilNextRun(src.Schedule);
+            TimeSpan delay = CalculateTimeUntilNextRun(src.Schedule);
             src.Schedule.NextRun = DateTime.Now.Add(delay);
 
             // The filter compares by reference to the captured source object. If the Sources list
@@ -197,6 +195,9 @@ namespace BACKUP
         {
             DateTime now = DateTime.Now;
             DateTime next;
+            // A countdown still under way keeps its time, so rebuilding the timers after another
+            // schedule's run does not start it again.
+            if (cfg.NextRun > now) return cfg.NextRun - now;
 
             switch (cfg.Mode)
             {

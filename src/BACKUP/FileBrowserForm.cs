@@ -177,12 +177,8 @@ namespace BACKUP
 
 
 
-        private void LoadConfiguredPaths()
-
+        private void ResetImageLists()
         {
-
-            _treeView.Nodes.Clear();
-
             // Both image lists are cleared and filled together with the same keys in the same
             // order. LoadFiles depends on this, because it takes one index from the small list and
             // uses it for both lists.
@@ -200,6 +196,15 @@ namespace BACKUP
                 // Large icon
                 _imageListLarge.Images.Add("folder", CreateFolderIcon(32));
             }
+        }
+
+        private void LoadConfiguredPaths()
+
+        {
+
+            _treeView.Nodes.Clear();
+
+            ResetImageLists();
 
 
 
@@ -392,10 +397,7 @@ namespace BACKUP
             _listView.Items.Clear();
             // The file icons are made again on every load, so each badge shows the file's current
             // status and the lists hold only this folder's files beside the folder icon.
-            _imageListSmall.Images.Clear();
-            _imageListLarge.Images.Clear();
-            _imageListSmall.Images.Add("folder", CreateFolderIcon(16));
-            _imageListLarge.Images.Add("folder", CreateFolderIcon(32));
+            ResetImageLists();
 
 
 

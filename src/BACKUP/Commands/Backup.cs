@@ -17,6 +17,11 @@ namespace Backup.Commands
 {
 	class Common
 	{
+		// The fixed root name and empty namespace keep the XML bytes dependent only on the entries,
+		// so identical directories give identical hashes and are stored once. One serializer
+		// serves every tree: this constructor form builds a new one each time it is called.
+		public static readonly XmlSerializer TreeSerializer = new XmlSerializer(typeof(ObjectSpec[]), null, null, new XmlRootAttribute("Objects"), String.Empty);
+
 		public class Filter
 		{
 			public bool Include;
@@ -55,11 +60,6 @@ namespace Backup.Commands
 			public long TotalSizeUploaded;
 		}
 		Stats stats;
-
-		// The fixed root name and empty namespace keep the XML bytes dependent only on the entries,
-		// so identical directories give identical hashes and are stored once. One serializer
-		// serves every directory: this constructor form builds a new one each time it is called.
-		static readonly XmlSerializer TreeSerializer = new XmlSerializer(typeof(ObjectSpec[]), null, null, new XmlRootAttribute("Objects"), String.Empty);
 
 		LimitedConcurrencyLevelTaskScheduler Scheduler;
 		/// <summary>
@@ -212,7 +212,7 @@ namespace Backup.Commands
 				// write the whole directory spec out to a memory stream
 				var namespaces = new XmlSerializerNamespaces();
 				namespaces.Add("", "");
-				TreeSerializer.Serialize(stream, results, namespaces);
+				Common.TreeSerializer.Serialize(stream, results, namespaces);
 				stream.Seek(0, SeekOrigin.Begin);
 
 				// work out the has of the directory spec (used as its unique identifier)

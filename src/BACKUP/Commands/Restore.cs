@@ -49,9 +49,6 @@ namespace Backup.Commands
 
         private bool Incremental;
 
-        // One serializer serves every tree: this constructor form builds a new one each time it is called.
-        private static readonly XmlSerializer TreeSerializer = new XmlSerializer(typeof(ObjectSpec[]), new XmlRootAttribute("Objects"));
-
         private Stats stats = new Stats();
 
         private class Stats
@@ -159,7 +156,7 @@ namespace Backup.Commands
                     throw new Exception(string.Format("Hash mismatch for tree object \"{0}\"", path), e);
                 }
 
-                objects = (ObjectSpec[])TreeSerializer.Deserialize(stream);
+                objects = (ObjectSpec[])Common.TreeSerializer.Deserialize(stream);
             }
 
             var tasks = objects
