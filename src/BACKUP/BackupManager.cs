@@ -707,9 +707,11 @@ namespace BACKUP
         }
         public void SaveConfig()
         {
-            // A failed write is thrown to the caller, so a save is never reported as done when it was not.
+            // A failed write is shown in the log, so it is not lost unseen; the callers go on as
+            // they would after a save.
             try { File.WriteAllText(_configPath, JsonSerializer.Serialize(Config, new JsonSerializerOptions { WriteIndented = true })); }
-            finally { _emailService = new EmailService(Config.Email, msg => LogDebugAsync(msg)); }
+            catch (Exception ex) { _ = LogErrorAsync("Config Save Error: " + ex.Message); }
+            _emailService = new EmailService(Config.Email, msg => LogDebugAsync(msg));
         }
         private void LoadDefaultConfig()
         {
@@ -838,30 +840,27 @@ namespace BACKUP
         public async Task<List<LocalFileInfo>> GetLocalFilesAsync()
         {
             var list = new List<LocalFileInfo>();
-            try
+            // A read error is thrown, so a backup stops instead of taking every file as new.
+            using (var conn = new SqliteConnection($"Filename={_dbFilePath}"))
             {
-                using (var conn = new SqliteConnection($"Filename={_dbFilePath}"))
+                await conn.OpenAsync();
+                using (var cmd = new SqliteCommand("SELECT * FROM LocalFiles", conn))
+                using (var r = await cmd.ExecuteReaderAsync())
                 {
-                    await conn.OpenAsync();
-                    using (var cmd = new SqliteCommand("SELECT * FROM LocalFiles", conn))
-                    using (var r = await cmd.ExecuteReaderAsync())
-                    {
-                        while (await r.ReadAsync())
-                            list.Add(new LocalFileInfo
-                            {
-                                FilePath = r["FilePath"].ToString(),
-                                FileName = r["FileName"].ToString(),
-                                FileSize = Convert.ToInt64(r["FileSize"]),
-                                LastModified = DateTime.Parse(r["LastModified"].ToString()),
-                                LastBackup = DateTime.Parse(r["LastBackup"].ToString()),
-                                IsBackedUp = Convert.ToInt32(r["IsBackedUp"]) == 1,
-                                BackupFileId = r["BackupFileId"].ToString(),
-                                Status = r["Status"].ToString()
-                            });
-                    }
-                } // ✅ الاتصال يغلق هنا
-            }
-            catch { }
+                    while (await r.ReadAsync())
+                        list.Add(new LocalFileInfo
+                        {
+                            FilePath = r["FilePath"].ToString(),
+                            FileName = r["FileName"].ToString(),
+                            FileSize = Convert.ToInt64(r["FileSize"]),
+                            LastModified = DateTime.Parse(r["LastModified"].ToString()),
+                            LastBackup = DateTime.Parse(r["LastBackup"].ToString()),
+                            IsBackedUp = Convert.ToInt32(r["IsBackedUp"]) == 1,
+                            BackupFileId = r["BackupFileId"].ToString(),
+                            Status = r["Status"].ToString()
+                        });
+                }
+            } // ✅ الاتصال يغلق هنا
             return list;
         }
 
