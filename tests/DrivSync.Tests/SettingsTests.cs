@@ -26,6 +26,7 @@ namespace DrivSync.Tests
             app.Call("saveSettings", new { backupFolderName = "Shown folder" }, "setConfig");
             app.Send("openSettings");
             var window = app.WaitForWindow<SettingsForm>();
+            int mark = app.Mark();
             app.OnUi(() =>
             {
                 var box = window.Controls.OfType<TextBox>().Single(t => t.Text == "Shown folder");
@@ -35,6 +36,9 @@ namespace DrivSync.Tests
             });
             Assert.Equal("Saved folder", App.ReadConfig().GetProperty("GoogleDrive").GetProperty("BackupFolderName").GetString());
             Assert.True(window.IsDisposed || !window.Visible);
+            // Saving reconnects Drive; its end (the history refresh) is awaited, so a late connect
+            // cannot switch the storage under the next test.
+            app.Expect(mark, "setHistory");
         }
     }
 }
