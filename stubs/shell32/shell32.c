@@ -1,6 +1,6 @@
 /*
  * Stand-in for shell32.dll's CommandLineToArgvW on machines without Windows, for the console
- * program's "@file" arguments (src/BACKUP/Program.2.cs). Mono maps the import to this library
+ * program's "@file" arguments (src/Backup.Console/Program.cs). Mono maps the import to this library
  * through the dllmap in Backup.exe.config.
  *
  * It splits a UTF-16 command line with the Windows rules:
