@@ -215,7 +215,7 @@ namespace Backup.Commands
 				Common.TreeSerializer.Serialize(stream, results, namespaces);
 				stream.Seek(0, SeekOrigin.Begin);
 
-				// work out the has of the directory spec (used as its unique identifier)
+				// work out the hash of the directory spec (used as its unique identifier)
 				var hash = Crypto.Hash(stream, Key);
 				// Hashing read the stream to the end, and the upload must start from the
 				// beginning.
@@ -280,13 +280,13 @@ namespace Backup.Commands
 					buffer,
 					Key,
 					objectSpec.Hash))
-				using (var gzip = new DeflateStream(crypto, CompressionMode.Compress, true))
+				using (var deflate = new DeflateStream(crypto, CompressionMode.Compress, true))
 				{
 					// compress the data through a deflate output stream
-					stream.CopyTo(gzip);
+					stream.CopyTo(deflate);
 					// Deflate must flush its last block before the cipher pads and writes its
 					// final block. Swapping these two lines truncates the output.
-					gzip.Close();
+					deflate.Close();
 					crypto.FlushFinalBlock();
 					buffer.Seek(0, SeekOrigin.Begin);
 
@@ -333,7 +333,7 @@ namespace Backup.Commands
 								for (long i = 0; i < buffer.Length; i += 5 * 1024 * 1024)
 								{
 									// write this chunk into our secondary memory stream
-									Console.WriteLine("Uploading {0} ({1}/{2})...", objectSpec.Name, i / (5 * 1024 * 1024) + 1, (buffer.Length / (5 * 1024 * 1024) + 1));
+									Console.WriteLine("Uploading {0} ({1}/{2})...", objectSpec.Name, i / (5 * 1024 * 1024) + 1, buffer.Length / (5 * 1024 * 1024) + 1);
 									// Every read returns a full 5 MiB except the last. For example, 12
 									// MiB uploads as parts 1, 2 and 3 of 5, 5 and 2 MiB.
 									var n = buffer.Read(buff, 0, buff.Length);

@@ -101,7 +101,7 @@ namespace Backup.Commands
                 // Figure out the backup we want to restore from
                 if (string.IsNullOrEmpty(ID))
                 {
-                    ID = client.ListObjects(new ListObjectsRequest { BucketName = Bucket, Prefix = "Backups/", MaxKeys = (int)1e6 })
+                    ID = client.ListObjects(new ListObjectsRequest { BucketName = Bucket, Prefix = "Backups/", MaxKeys = 1000000 })
                         .S3Objects
                         .Select(obj => obj.Key)
                         .OrderByDescending(obj => obj)
@@ -188,7 +188,7 @@ namespace Backup.Commands
                 {
                     if (File.Exists(path))
                     {
-                        if ((FileHash(path)).ToStringHash() == fileHash)
+                        if (FileHash(path).ToStringHash() == fileHash)
                         {
                             // No need to re-restore this file!
                             return;
