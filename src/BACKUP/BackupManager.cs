@@ -800,9 +800,9 @@ namespace BACKUP
                     {
                         // Each optional column is read in its own try, so databases without it
                         // still load with empty or zero defaults.
-                        var wnOrdinal = reader["WebNotify"];
-                        if (wnOrdinal != null && wnOrdinal != DBNull.Value)
-                            webNotify = Convert.ToInt32(wnOrdinal);
+                        var webNotifyValue = reader["WebNotify"];
+                        if (webNotifyValue != null && webNotifyValue != DBNull.Value)
+                            webNotify = Convert.ToInt32(webNotifyValue);
                     }
                     catch { /* column missing in older DBs — default 0 */ }
 

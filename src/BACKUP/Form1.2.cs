@@ -359,8 +359,8 @@ public partial class Form1 : Form
         // service wins even if the secret or token check fails.
         string state = connected ? "connected" : !hasSecret ? "needSecret" : !hasToken ? "needSignIn" : "connecting";
         // The user name is sent only while connected.
-        var state0 = new { state, hasSecret, hasToken, connected, user = connected ? _currentUser : null, filePath = path };
-        InvokeJs("DrivSync.setDriveState(" + J(state0) + ")");
+        var payload = new { state, hasSecret, hasToken, connected, user = connected ? _currentUser : null, filePath = path };
+        InvokeJs("DrivSync.setDriveState(" + J(payload) + ")");
     }
 
     async Task DriveSignInAsync()
@@ -372,9 +372,9 @@ public partial class Form1 : Form
         if (_driveService != null) WebToast(ar ? "✅ تم الربط: " + _currentUser : "✅ Connected: " + _currentUser, "success");
         else
         {
-            var d = GoogleDriveHelper.LastError;
+            var err = GoogleDriveHelper.LastError;
             // A failed sign-in with no recorded error shows no toast.
-            if (d != null) WebToast((ar ? "❌ " : "❌ ") + d.Message, "error");
+            if (err != null) WebToast((ar ? "❌ " : "❌ ") + err.Message, "error");
         }
         // The state is pushed whether sign-in succeeded or not, so the page leaves its busy state
         // either way.

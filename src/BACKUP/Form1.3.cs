@@ -188,8 +188,8 @@ namespace BACKUP
                 // above the int range survive. GetInt64 throws on a fraction or overflow, and the
                 // catch below turns that into an error toast.
                 long versionId = GetInt(p, "versionId", 0);
-                if (p.TryGetProperty("versionId", out JsonElement vv) && vv.ValueKind == JsonValueKind.Number)
-                    versionId = vv.GetInt64();
+                if (p.TryGetProperty("versionId", out JsonElement idElement) && idElement.ValueKind == JsonValueKind.Number)
+                    versionId = idElement.GetInt64();
                 // Zero or negative means no usable id. It returns with no toast and no state push.
                 if (versionId <= 0) return;
 
@@ -637,7 +637,7 @@ namespace BACKUP
             DropboxConfig dbx = cfg.Dropbox;
             // Linked means an app key plus either a refresh or an access token. dropboxConfigured
             // below only reflects the app key.
-            bool dbxConfigured = !string.IsNullOrWhiteSpace(dbx.AppKey) &&
+            bool dropboxLinked = !string.IsNullOrWhiteSpace(dbx.AppKey) &&
                                  (!string.IsNullOrWhiteSpace(dbx.RefreshToken) || !string.IsNullOrWhiteSpace(dbx.AccessToken));
 
             var state = new
@@ -646,7 +646,7 @@ namespace BACKUP
                 googleConnected = _driveService != null,
                 b2Configured,
                 dropboxConfigured = !string.IsNullOrWhiteSpace(dbx.AppKey),
-                dropboxConnected = dbxConfigured,
+                dropboxConnected = dropboxLinked,
                 dropboxAccount = dbx.AccountName ?? "",
                 dropboxRoot = dbx.RootPath ?? "",
                 dropboxRedirectUri = "http://localhost:53682/dropbox-oauth",

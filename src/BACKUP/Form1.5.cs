@@ -171,7 +171,7 @@ namespace BACKUP
                             StartTrialFromWeb();
                             break;
                         case "openPaths":
-                            OpenPathSettingsForm();
+                            ShowPathsView();
                             break;
                         case "getPaths":
                             PushPathsToWeb();

@@ -275,7 +275,7 @@ namespace BACKUP
         }
 
         // The sources are edited on the page itself: show its paths view.
-        private void OpenPathSettingsForm()
+        private void ShowPathsView()
         {
             PushPathsToWeb();
             InvokeJs("DrivSync.setView('paths')");
@@ -710,12 +710,12 @@ namespace BACKUP
             // Tuple parts are evaluated left to right, so v is assigned by the out argument before
             // it is read.
             var (nodeOk, nodeVer) = (IsNodeInstalled(out var v), v);
-            var (svcOk, pkgs) = CheckDeps();
+            var (depsOk, pkgs) = CheckDeps();
             var payload = new
             {
                 nodeInstalled = nodeOk,
                 nodeVersion = nodeVer,
-                depsInstalled = svcOk,
+                depsInstalled = depsOk,
                 backupPackages = pkgs,
                 depsBusy = _waDepsBusy,
                 serviceRunning = _waSvcLastKnown,
@@ -729,9 +729,9 @@ namespace BACKUP
             // has changed.
             _ = Task.Run(async () =>
             {
-                bool wasKnown = _waSvcLastKnown;
+                bool wasRunning = _waSvcLastKnown;
                 bool running = await IsServiceRunningAsync();
-                if (wasKnown != running)
+                if (wasRunning != running)
                     PushWaSetupOnly();
             });
         }
@@ -739,12 +739,12 @@ namespace BACKUP
         private void PushWaSetupOnly()
         {
             var (nodeOk, nodeVer) = (IsNodeInstalled(out var v), v);
-            var (svcOk, pkgs) = CheckDeps();
+            var (depsOk, pkgs) = CheckDeps();
             var payload = new
             {
                 nodeInstalled = nodeOk,
                 nodeVersion = nodeVer,
-                depsInstalled = svcOk,
+                depsInstalled = depsOk,
                 backupPackages = pkgs,
                 depsBusy = _waDepsBusy,
                 serviceRunning = _waSvcLastKnown,

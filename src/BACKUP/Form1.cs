@@ -335,7 +335,7 @@ namespace BACKUP
                     // The trimmed id is never null here, so the checks below only need to test for
                     // empty.
                     string? fid = h.FileId?.Trim() ?? "";
-                    var isGDriveId = !string.IsNullOrEmpty(fid);
+                    var hasFileId = !string.IsNullOrEmpty(fid);
                     // When the row has no provider, infer it from the stored file id:
                     //   "id:12345"  → Dropbox
                     //   "folder/x"  → Backblaze B2 path
@@ -346,7 +346,7 @@ namespace BACKUP
                     // backblaze_b2, and anything else means google_drive. An empty id falls back
                     // to the active storage kind.
                     if (string.IsNullOrEmpty(provider))
-                        provider = !isGDriveId
+                        provider = !hasFileId
                             ? (_backupManager?.Config.ActiveStorage == StorageProviderKind.BackblazeB2 ? "backblaze_b2"
                               : _backupManager?.Config.ActiveStorage == StorageProviderKind.Dropbox ? "dropbox"
                               : "google_drive")
@@ -361,8 +361,8 @@ namespace BACKUP
                         FileSize = h.FileSize,
                         Status = succeeded ? "success" : (failedRow ? "failed" : "skipped"),
                         MimeType = GuessMimeType(h.FileName),
-                        DriveFileId = isGDriveId ? fid : null,
-                        DriveUrl = (provider == "google_drive") && isGDriveId ? $"https://drive.google.com/file/d/{fid}/view" : null,
+                        DriveFileId = hasFileId ? fid : null,
+                        DriveUrl = (provider == "google_drive") && hasFileId ? $"https://drive.google.com/file/d/{fid}/view" : null,
                         DownloadUrl = string.IsNullOrWhiteSpace(h.DownloadUrl) ? null : h.DownloadUrl,
                         Provider = provider,
                         Bucket = provider == "backblaze_b2" ? _backupManager?.Config.Backblaze.BucketName : null,
@@ -773,16 +773,16 @@ namespace BACKUP
                 WebSetStatus(ar ? "❌ التخزين غير متصل" : "❌ Storage not connected");
                 return;
             }
-            var _activeSources = _backupManager.Config.Sources;
+            var sources = _backupManager.Config.Sources;
             // A source list whose paths are all blank counts as having no sources.
-            if (_activeSources == null || _activeSources.Count == 0
-                || _activeSources.All(s => string.IsNullOrWhiteSpace(s.Path)))
+            if (sources == null || sources.Count == 0
+                || sources.All(s => string.IsNullOrWhiteSpace(s.Path)))
             {
                 AppendLog("StartBackup ABORT: no valid sources configured", "ERROR");
                 WebToast(ar ? "⚠️ لا توجد مسارات للنسخ. أضف مسار من «الإعدادات → إعدادات متقدّمة»." : "⚠️ No backup paths. Add one from Settings → Advanced.", "warning");
                 return;
             }
-            AppendLog($"StartBackup PASS pre-flight. {_activeSources.Count} sources, Drive=OK, WhatsApp.SendNotifications={_backupManager.Config.WhatsApp.SendBackupNotifications}", "INFO");
+            AppendLog($"StartBackup PASS pre-flight. {sources.Count} sources, Drive=OK, WhatsApp.SendNotifications={_backupManager.Config.WhatsApp.SendBackupNotifications}", "INFO");
 
             WebToast(ar ? "🚀 بدأت عملية النسخ الاحتياطي..." : "🚀 Backup started...", "info");
             // A fresh token source is made for each run. The finally block disposes it and sets it

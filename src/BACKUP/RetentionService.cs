@@ -107,9 +107,9 @@ namespace BACKUP
 
             // قاعدة السعة الكلية
             if (cfg.MaxTotalSizeMB is long maxMb && maxMb > 0) {
-                var totalActive = versions.Where(v => plan.Items.All(p => p.VersionId != v.Id)).Sum(v => v.FileSize);
+                var totalActiveBytes = versions.Where(v => plan.Items.All(p => p.VersionId != v.Id)).Sum(v => v.FileSize);
                 var maxBytes = maxMb * 1024L * 1024L;
-                if (totalActive > maxBytes) {
+                if (totalActiveBytes > maxBytes) {
                     var extras = versions.Where(v => plan.Items.All(p => p.VersionId != v.Id))
                                          .Where(v => !criticalRoots.Any(r => v.LogicalPath.StartsWith(r, StringComparison.OrdinalIgnoreCase)))
                                          .OrderBy(v => v.UploadedAt)
@@ -119,7 +119,7 @@ namespace BACKUP
                     // updated count.
                     var byLogical = versions.GroupBy(v => v.LogicalPath).ToDictionary(g => g.Key, g => g.Count() - plan.Items.Count(p => p.LogicalPath == g.Key));
                     foreach (var v in extras) {
-                        if (totalActive <= maxBytes) break;
+                        if (totalActiveBytes <= maxBytes) break;
                         var rem = (byLogical.TryGetValue(v.LogicalPath, out int left) ? left : 1) - 1;
                         // A copy is kept when removing it would leave fewer than
                         // MinSafeCopiesBeforeDelete or fewer than ProtectedRecentVersions copies
@@ -134,7 +134,7 @@ namespace BACKUP
                             RemainingAfter = rem
                         });
                         byLogical[v.LogicalPath] = rem;
-                        totalActive -= v.FileSize;
+                        totalActiveBytes -= v.FileSize;
                     }
                 }
             }
@@ -159,7 +159,7 @@ namespace BACKUP
             var qFolderId = cfg.UseQuarantine ? await EnsureQuarantineFolder(drive, rootBackupFolder) : null;
             // In DryRun each item is only logged and audited as "dryrun"; nothing on Drive or in
             // BackupVersions changes, and executed stays 0.
-            var dt = cfg.DryRun;
+            var dryRun = cfg.DryRun;
             var executed = 0;
             // One expiry instant is computed for the whole batch, so every item moved in this run
             // shares the same QuarantineExpiresAt regardless of how long the loop takes.
@@ -168,7 +168,7 @@ namespace BACKUP
             foreach (var item in plan.Items) {
                 try
                 {
-                    if (dt) {
+                    if (dryRun) {
                         await _log($"🧪 [DryRun] {(cfg.UseQuarantine ? "حجر" : "حذف")} {item.FileName} (سبب: {string.Join(",", item.Reasons)})");
                         await WriteAuditAsync("dryrun", item, string.Join(",", item.Reasons), bySchedule);
                         continue;
