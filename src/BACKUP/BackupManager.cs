@@ -394,7 +394,7 @@ namespace BACKUP
                             }
                             catch
                             {
-                                // إذا فشل التحديث (الملف ممسوح من الدرايف)، نقب بالرفع كملف جديد
+                                // إذا فشل التحديث (الملف ممسوح من الدرايف)، نقوم بالرفع كملف جديد
                                 isUpdate = false;
                             }
                         }
@@ -416,7 +416,7 @@ namespace BACKUP
                             local.Status = "مكتمل";
 
                             await LogHistoryAsync(local.FileName, local.FileSize, "✅ نجاح", result.FileId,
-                                source.SendWebNotification != false ? 1 : 0,
+                                source.SendWebNotification ? 1 : 0,
                                 ActiveProviderKey(), local.FilePath, result.DownloadUrl ?? "");
                             await SaveLocalFileStatusAsync(local);
 
@@ -447,7 +447,7 @@ namespace BACKUP
                         jobHasErrors = true;
                         local.Status = "فشل";
                         await LogHistoryAsync(local.FileName, 0, "فشل: " + ex.Message, "",
-                            source.SendWebNotification != false ? 1 : 0,
+                            source.SendWebNotification ? 1 : 0,
                             ActiveProviderKey(), local.FilePath, "");
                         await SaveLocalFileStatusAsync(local);
                         await LogErrorAsync($"Error: {local.FileName}");

@@ -1,5 +1,3 @@
-using BACKUP;
-
 using System;
 
 
@@ -191,8 +189,7 @@ namespace BACKUP
             // Add a drawn folder icon under the key "folder"
             if (!_imageListSmall.Images.ContainsKey("folder"))
             {
-                var folderBitmap = CreateFolderIcon(16); 
-                _imageListSmall.Images.Add("folder", folderBitmap);
+                _imageListSmall.Images.Add("folder", CreateFolderIcon(16));
                 // Large icon
                 _imageListLarge.Images.Add("folder", CreateFolderIcon(32));
             }
@@ -378,9 +375,7 @@ namespace BACKUP
 
             {
 
-                string path = (string)e.Node.Tag;
-
-                LoadFiles(path);
+                LoadFiles((string)e.Node.Tag);
 
             }
 

@@ -120,7 +120,7 @@ public partial class Form1 : Form
             int rate = total > 0 ? (int)Math.Round(100.0 * successes / total) : 0;
             int today = history.Count(h => h.Date.Date == DateTime.Today);
             // Integer division truncates. 1,000,005 bytes over 10 files gives 100,000.
-            long avg = totalFiles > 0 ? (totalSize / totalFiles) : 0;
+            long avg = totalFiles > 0 ? totalSize / totalFiles : 0;
 
             bool driveOn = _driveService != null;
             bool waOn = _whatsAppForm?.IsConnected ?? false;
@@ -374,7 +374,7 @@ public partial class Form1 : Form
         {
             var err = GoogleDriveHelper.LastError;
             // A failed sign-in with no recorded error shows no toast.
-            if (err != null) WebToast((ar ? "❌ " : "❌ ") + err.Message, "error");
+            if (err != null) WebToast("❌ " + err.Message, "error");
         }
         // The state is pushed whether sign-in succeeded or not, so the page leaves its busy state
         // either way.

@@ -14,7 +14,6 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Google.Apis.Drive.v3;
-using AppData = global::Google.Apis.Drive.v3.Data;  // Alias for data models
 
 namespace BACKUP
 {
@@ -519,7 +518,7 @@ namespace BACKUP
 
         /// <summary>
         /// Build and bind the currently-selected active storage provider.
-        /// • Google Drive → uses the existing Drive path (unchanged).
+        /// • Google Drive → uses the existing Drive path.
         /// • Backblaze B2 / Dropbox → constructs the provider, binds it to the manager and tests the connection.
         /// </summary>
         private async Task BuildActiveStorageProviderAsync()
@@ -598,7 +597,7 @@ namespace BACKUP
                         else
                         {
                             WebSetStatus((ar ? "❌ فشل الاتصال بـ Dropbox: " : "❌ Dropbox failed: ") + msg);
-                            WebToast((ar ? "❌ Dropbox: " : "❌ Dropbox: ") + msg, "error");
+                            WebToast("❌ Dropbox: " + msg, "error");
                         }
                     }
                 }
@@ -649,7 +648,7 @@ namespace BACKUP
                 dropboxConnected = dropboxLinked,
                 dropboxAccount = dbx.AccountName ?? "",
                 dropboxRoot = dbx.RootPath ?? "",
-                dropboxRedirectUri = "http://localhost:53682/dropbox-oauth",
+                dropboxRedirectUri = DropboxOAuthService.RedirectUri,
                 isConnected = _backupManager.IsConnected,
                 activeName = _backupManager.ActiveStorageProvider?.Name ?? ""
             };
@@ -717,7 +716,7 @@ namespace BACKUP
             WebToast(ar ? "تم فصل حساب Dropbox" : "Dropbox account unlinked", "info");
         }
 
-        /// <summary>Handle webview message: store_save_provider_settings.</summary>
+        /// <summary>Handle webview message: saveStorageProvider.</summary>
         private async Task SaveStorageProviderFromWeb(JsonElement p)
         {
             if (_backupManager == null) return;
@@ -742,7 +741,7 @@ namespace BACKUP
                         : "Google Drive"), "success");
         }
 
-        /// <summary>Handle webview message: store_save_backblaze.</summary>
+        /// <summary>Handle webview message: saveBackblaze.</summary>
         private async Task SaveBackblazeFromWeb(JsonElement p)
         {
             if (_backupManager == null) return;

@@ -106,7 +106,7 @@ namespace BACKUP
 
                 // The mapping, the message handler and the event hooks are all set up before
                 // Source is assigned below. That way the first page load resolves, and its
-                // "webReady" message is not missed.
+                // "ready" message is not missed.
                 core.SetVirtualHostNameToFolderMapping("drivsync.local", webRoot, CoreWebView2HostResourceAccessKind.Allow);
                 core.WebMessageReceived += WebView_WebMessageReceived;
                 core.NavigationCompleted += (s, args) =>
@@ -158,7 +158,7 @@ namespace BACKUP
 
         private void InvokeJs(string script)
         {
-            // Scripts sent before the page reports "webReady" are dropped, not queued.
+            // Scripts sent before the page reports "ready" are dropped, not queued.
             // PushFullStateToWeb sends the whole state again once the page is ready.
             if (!_webReady || webView == null || IsDisposed) return;
             try
@@ -255,7 +255,7 @@ namespace BACKUP
 
                 // Libraries are installed only when CheckDeps reports them missing. The browser is
                 // checked after that step.
-                if (!CheckDeps().Item1)
+                if (!CheckDeps().ok)
                 {
                     PushWaPhase("preparing", ar ? "جاري تثبيت المكتبات (يحتاج إنترنت مرة واحدة، قد يستغرق دقيقة)..." : "Installing libraries (needs internet once, ~1 min)...");
                     if (!await RunNpmInstallAsync())

@@ -35,8 +35,7 @@ namespace BACKUP
         {
             try
             {
-                string json = e.WebMessageAsJson;
-                using (JsonDocument doc = JsonDocument.Parse(json, default(JsonDocumentOptions)))
+                using (JsonDocument doc = JsonDocument.Parse(e.WebMessageAsJson))
                 {
                     JsonElement root = doc.RootElement;
                     // A message with no "action" property makes GetProperty throw; that lands in
@@ -47,7 +46,7 @@ namespace BACKUP
                     // Undefined. TryGetProperty on it throws InvalidOperationException rather than
                     // returning false. That means actions that read the payload fail into the
                     // outer catch when the page omits it.
-                    JsonElement payload = doc.RootElement.TryGetProperty("payload", out JsonElement p)
+                    JsonElement payload = root.TryGetProperty("payload", out JsonElement p)
                         ? p
                         : default(JsonElement);
 
@@ -194,13 +193,13 @@ namespace BACKUP
                         case "runSourceNow":
                             // -1 is passed when "index" is missing, so RunSingleSourceAsync
                             // receives an index that is out of range for a list.
-                            RunSingleSourceAsync(Form1.GetInt(payload, "index", -1));
+                            RunSingleSourceAsync(GetInt(payload, "index", -1));
                             break;
                         case "getFileSources":
                             PushFileSourcesToWeb();
                             break;
                         case "listFolder":
-                            PushFolderContentsToWeb(Form1.GetStr(payload, "path", ""));
+                            PushFolderContentsToWeb(GetStr(payload, "path", ""));
                             break;
                         case "getWhatsAppState":
                             await PushWhatsAppStateToWebAsync();
@@ -242,10 +241,10 @@ namespace BACKUP
                             WaRestartServiceAsync();
                             break;
                         case "addWaRecipient":
-                            AddWaRecipient(Form1.GetStr(payload, "phone", ""));
+                            AddWaRecipient(GetStr(payload, "phone", ""));
                             break;
                         case "removeWaRecipient":
-                            RemoveWaRecipient(Form1.GetStr(payload, "phone", ""));
+                            RemoveWaRecipient(GetStr(payload, "phone", ""));
                             break;
                         case "toggleWaNotifications":
                             ToggleWaNotifications(payload);
@@ -255,7 +254,7 @@ namespace BACKUP
                             break;
                         case "waSavePort":
                             // 3000 is the port used when the page sends none.
-                            SaveWaPort(Form1.GetInt(payload, "port", 3000));
+                            SaveWaPort(GetInt(payload, "port", 3000));
                             break;
                         case "driveState":
                             PushDriveStateToWeb();
@@ -353,8 +352,8 @@ namespace BACKUP
                         case "apiOpenPlan":
                             try
                             {
-                                string slug = Form1.GetStr(payload, "slug", "");
-                                string url = string.IsNullOrEmpty(slug) ? _api.BaseUrl : (_api.BaseUrl + "/plans/" + slug);
+                                string slug = GetStr(payload, "slug", "");
+                                string url = string.IsNullOrEmpty(slug) ? _api.BaseUrl : _api.BaseUrl + "/plans/" + slug;
                                 Process.Start(new ProcessStartInfo
                                 {
                                     FileName = url,

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v3;
-using DriveFileLib = Google.Apis.Drive.v3.Data.File;
 
 namespace BACKUP
 {
@@ -329,16 +328,14 @@ namespace BACKUP
                 }
 
                 // Example: 1 day 5 hours ahead shows as "1d 5h".
-                string nextRunText = nextRun != null ? FormatRelativeFuture(nextRun.Value - now) : (ar ? "—" : "—");
+                string nextRunText = nextRun != null ? FormatRelativeFuture(nextRun.Value - now) : "—";
 
                 var pathRows = sources.Select((s, i) =>
                 {
                     // History is matched to a source by name or by a file path that starts with
-                    // the source path. The same test is used for the last run, the history count
-                    // and runCount.
+                    // the source path. The same test is used for the last run and runCount.
                     var lastH = history.Where(h => h.PathName == s.Name || h.SourcePath?.StartsWith(s.Path) == true)
                                       .OrderByDescending(h => h.Date).FirstOrDefault();
-                    int histCount = history.Count(h => h.PathName == s.Name || h.SourcePath?.StartsWith(s.Path) == true);
                     long totalBytes = 0L;
                     int totalFiles = 0;
                     try
@@ -374,7 +371,7 @@ namespace BACKUP
                         isCritical = s.IsCritical,
                         cloudType = string.IsNullOrWhiteSpace(s.DriveFolderId)
                             ? (ar ? "سحابي" : "Cloud")
-                            : (ar ? "Drive" : "Drive"),
+                            : "Drive",
                         schedule = ScheduleSummary(s.UseGlobalSchedule ? globalSched : s.Schedule, ar),
                         lastRun = lastH != null ? new
                         {
@@ -527,8 +524,8 @@ namespace BACKUP
                 foreach (var f in dir.GetFiles())
                 {
                     if ((f.Attributes & FileAttributes.Hidden) != 0) continue;
-                    // 4 is the status the page gets when GetFileStatus throws.
-                    int status = 4;
+                    // NotTracked is the status the page gets when GetFileStatus throws.
+                    int status = (int)BackupStatus.NotTracked;
                     try { status = (int)_backupManager.GetFileStatus(f.FullName); } catch { }
                     entries.Add(new
                     {

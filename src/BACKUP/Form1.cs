@@ -334,7 +334,7 @@ namespace BACKUP
                     bool failedRow = h.Status.Contains("فشل") || h.Status.Contains("❌");
                     // The trimmed id is never null here, so the checks below only need to test for
                     // empty.
-                    string? fid = h.FileId?.Trim() ?? "";
+                    string fid = h.FileId?.Trim() ?? "";
                     var hasFileId = !string.IsNullOrEmpty(fid);
                     // When the row has no provider, infer it from the stored file id:
                     //   "id:12345"  → Dropbox
@@ -350,8 +350,8 @@ namespace BACKUP
                             ? (_backupManager?.Config.ActiveStorage == StorageProviderKind.BackblazeB2 ? "backblaze_b2"
                               : _backupManager?.Config.ActiveStorage == StorageProviderKind.Dropbox ? "dropbox"
                               : "google_drive")
-                            : fid!.StartsWith("id:") ? "dropbox"
-                            : fid!.Contains('/') ? "backblaze_b2"
+                            : fid.StartsWith("id:") ? "dropbox"
+                            : fid.Contains('/') ? "backblaze_b2"
                             : "google_drive";
 
                     var payload = new BackupLogPayload
@@ -362,7 +362,7 @@ namespace BACKUP
                         Status = succeeded ? "success" : (failedRow ? "failed" : "skipped"),
                         MimeType = GuessMimeType(h.FileName),
                         DriveFileId = hasFileId ? fid : null,
-                        DriveUrl = (provider == "google_drive") && hasFileId ? $"https://drive.google.com/file/d/{fid}/view" : null,
+                        DriveUrl = provider == "google_drive" && hasFileId ? $"https://drive.google.com/file/d/{fid}/view" : null,
                         DownloadUrl = string.IsNullOrWhiteSpace(h.DownloadUrl) ? null : h.DownloadUrl,
                         Provider = provider,
                         Bucket = provider == "backblaze_b2" ? _backupManager?.Config.Backblaze.BucketName : null,
@@ -679,8 +679,7 @@ namespace BACKUP
                 if (driveService != null)
                 {
                     _driveService = driveService;
-                    string userInfo = await GoogleDriveHelper.GetUserInfoAsync(_driveService);
-                    _currentUser = userInfo;
+                    _currentUser = await GoogleDriveHelper.GetUserInfoAsync(_driveService);
 
                     if (!this.IsDisposed)
                     {

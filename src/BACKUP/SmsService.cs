@@ -89,7 +89,7 @@ namespace BACKUP
             {
                 // Any exception from a provider, including the HttpClient timeout, is caught below
                 // and turned into a failed result, so callers never see a throw from this method.
-                SmsResult res = _config.ActiveProvider switch
+                return _config.ActiveProvider switch
                 {
                     SmsProvider.Unifonic => await SendUnifonicAsync(c, recipient, message),
                     SmsProvider.Msegat => await SendMsegatAsync(c, recipient, message),
@@ -99,7 +99,6 @@ namespace BACKUP
                     SmsProvider.GenericHttp => await SendGenericAsync(c, recipient, message),
                     _ => new SmsResult { Success = false, Message = "مزوّد غير مدعوم" },
                 };
-                return res;
             }
             catch (Exception ex)
             {

@@ -78,7 +78,7 @@ namespace BACKUP
                 }
                 sw.Stop();
                 // Megabytes divided by seconds; 10 MB written in 0.5 s gives 20.00 MB/s.
-                writeSpeed = (sizeMb) / sw.Elapsed.TotalSeconds;
+                writeSpeed = sizeMb / sw.Elapsed.TotalSeconds;
                 await _addLog($"📝 سرعة القرص (كتابة)  : {writeSpeed:F2} MB/s");
             }
             catch (Exception ex)
@@ -164,7 +164,7 @@ namespace BACKUP
                         throw progressTcs.Task.Exception ?? new Exception("Upload failed");
                     }
 
-                    var uploadResponse = await uploadTask;
+                    await uploadTask;
                     driveFileId = request.ResponseBody.Id;
                 }
 
@@ -198,8 +198,7 @@ namespace BACKUP
                 // rating still run.
                 try
                 {
-                    var deleteFileReq = service.Files.Delete(driveFileId);
-                    await deleteFileReq.ExecuteAsync();
+                    await service.Files.Delete(driveFileId).ExecuteAsync();
                     await _addLog("☁️ تم حذف ملف الاختبار من Google Drive.");
                 }
                 catch (Exception delEx)

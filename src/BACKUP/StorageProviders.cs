@@ -26,7 +26,7 @@ namespace BACKUP
         public string Md5Checksum { get; set; } = string.Empty;
     }
 
-    // كل مزوّد تخزين (Drive, B2, Dropbox...) يجب أن ينفذ هذا الواجهة
+    // كل مزوّد تخزين (Drive, B2, Dropbox...) يجب أن ينفذ هذه الواجهة
     public interface IStorageProvider
     {
         /// <summary>
