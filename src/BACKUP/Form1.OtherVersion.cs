@@ -1,6 +1,6 @@
-// Another version's web-page dispatcher, moved here unchanged from Form1.4.cs. Its handlers
+// Another version's web-page dispatcher, moved here unchanged from Form1.WebView.cs. Its handlers
 // (Supabase, GitHub, reminders, bq_* and more) exist nowhere in this version, so the build leaves
-// this file out; this version's dispatcher is WebView_WebMessageReceived in Form1.5.cs.
+// this file out; this version's dispatcher is WebView_WebMessageReceived in Form1.WebMessages.cs.
 using System;
 using System.Diagnostics;
 using System.IO;
