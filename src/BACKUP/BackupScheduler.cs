@@ -162,6 +162,8 @@ namespace BACKUP
                         status => UpdateStatus(status),
                         progress => UpdateProgress(progress),
                         _cts.Token);
+                    // Saved once with the restored switches below.
+                    _config.LastRun = DateTime.Now;
                 }
                 finally
                 {
@@ -170,8 +172,6 @@ namespace BACKUP
                     _backupManager.SaveConfig();
                 }
 
-                _config.LastRun = DateTime.Now;
-                _backupManager.SaveConfig();
                 UpdateStatus("✅ اكتمل النسخ التلقائي.");
                 BackupCompleted?.Invoke(this, _config.LastRun);
 
